@@ -40,11 +40,11 @@ namespace Snmp
         stopwatch.Start();
         FSharpFunc<byte[], FSharpOption<Tuple<int, a>>> dec = this.dec;
         global::System.Diagnostics.Stopwatch getAnyTimer = stopwatch;
-        FSharpAsync<Unit> awaiterOfRetry = Api.gp(udp, endpoint, _arg2, sends.Count);
+        FSharpAsync<Unit> awaiterOfRetry = Api.startSending(udp, endpoint, _arg2, sends.Count);
         // The awaiter runs as a separate, fire-and-forget computation that talks to the collector
         // only through the mailbox. Its failures are not observed here.
         FSharpAsync.Start(awaiterOfRetry, null);
-        return Api.gs<a>(dec, _arg2, getAnyTimer, sends, FSharpList<a>.Empty);
+        return Api.collectLoop<a>(dec, _arg2, getAnyTimer, sends, FSharpList<a>.Empty);
       }
     }
 
@@ -88,7 +88,7 @@ namespace Snmp
           // A version 3 request is sent only once discovery has filled in the agent engine data.
           // Without it, the encoder in db would fail when it reads usm.Value. Requests of every
           // other version always pass.
-          return v3Data.usm != null;
+          return v3Data.Timing != null;
         }
         return true;
       }
@@ -128,7 +128,7 @@ namespace Snmp
           V2RequestData v2Data = v2Request.item;
           global::SnmpSharpNet.SnmpV2Packet pkt2 = Api.createV2Packet(v2Data);
           pkt2.Pdu.Type = global::SnmpSharpNet.PduType.Get;
-          pkt2.Pdu.VbList.Add(Api.GetGoodRequestData(i).varbind);
+          pkt2.Pdu.VbList.Add(Api.GetGoodRequestData(i).Oid);
           pkt2.Pdu.RequestId = Api.GetRequestIdentity(i).id;
           return pkt2.encode();
         }
@@ -139,15 +139,15 @@ namespace Snmp
           global::SnmpSharpNet.SnmpV3Packet pkt3 = Api.createV3Packet(v3Data);
           // Boots, time and max message size come from the discovery reply. This branch relies on
           // usm being Some, which the filter in cy guarantees for sent requests.
-          pkt3.SetEngineTime(v3Data.usm.Value.boot, v3Data.usm.Value.time);
-          pkt3.MaxMessageSize = v3Data.usm.Value.maxMessageSize;
+          pkt3.SetEngineTime(v3Data.Timing.Value.EngineBoots, v3Data.Timing.Value.EngineTime);
+          pkt3.MaxMessageSize = v3Data.Timing.Value.MaxMessageSize;
           pkt3.ScopedPdu.Type = global::SnmpSharpNet.PduType.Get;
-          pkt3.ScopedPdu.VbList.Add(Api.GetGoodRequestData(i).varbind);
+          pkt3.ScopedPdu.VbList.Add(Api.GetGoodRequestData(i).Oid);
           // The message id and the PDU request id both carry the request identity, so a reply can
           // be matched back by either.
           pkt3.MessageId = Api.GetRequestIdentity(i).id;
           pkt3.Pdu.RequestId = Api.GetRequestIdentity(i).id;
-          pkt3.USM.EngineId.Set(v3Data.usm.Value.id.ToArray());
+          pkt3.USM.EngineId.Set(v3Data.Timing.Value.EngineId.ToArray());
           // The context engine id is copied from the USM engine id. Both are therefore the
           // discovered authoritative engine.
           pkt3.ScopedPdu.ContextEngineId.Set(pkt3.USM.EngineId.ToArray());
@@ -163,7 +163,7 @@ namespace Snmp
         V1RequestData v1Data = v1Request.item;
         global::SnmpSharpNet.SnmpV1Packet pkt1 = Api.createV1Packet(v1Data);
         pkt1.Pdu.Type = global::SnmpSharpNet.PduType.Get;
-        pkt1.Pdu.VbList.Add(Api.GetGoodRequestData(i).varbind);
+        pkt1.Pdu.VbList.Add(Api.GetGoodRequestData(i).Oid);
         pkt1.Pdu.RequestId = Api.GetRequestIdentity(i).id;
         return pkt1.encode();
       }
@@ -223,7 +223,7 @@ namespace Snmp
               {
                 // Version 3 replies need the sent requests, passed here as valid, in order to be
                 // decoded.
-                return Api.gt(valid, i, null);
+                return Api.decodeV3Response(valid, i, null);
               }
               default:
               {
@@ -387,7 +387,7 @@ namespace Snmp
           V3RequestData v3Data = v3Request.item;
           // Only the engine data is replaced; varbind, id, context and security parameters are
           // carried over as they were. Non-version 3 requests pass through untouched.
-          return ValidatedRequest.NewGood(Request.NewV3Request(new V3RequestData(v3Data.varbind, v3Data.id, v3Data.context, v3Data.securityParams, FSharpOption<V3AgentEngineData>.Some(new V3AgentEngineData(item1, item2, item3, item4)))));
+          return ValidatedRequest.NewGood(Request.NewV3Request(new V3RequestData(v3Data.Data, v3Data.ID, v3Data.context, v3Data.SecurityData, FSharpOption<V3AgentEngineData>.Some(new V3AgentEngineData(item1, item2, item3, item4)))));
         }
         return good;
       }
@@ -441,9 +441,9 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dt : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>, Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.t>>>
+    internal class dt : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>, Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>
     {
-      public override Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.t>> Invoke (Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>> i)
+      public override Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>> Invoke (Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>> i)
       {
         ValidatedRequest item1 = i.Item1;
         // ruleEnabled is evaluated for every pair, but its result is used only for Good requests
@@ -462,7 +462,7 @@ namespace Snmp
         }
         // Bad requests, disabled rules and missing replies all produce a triple whose evaluation
         // is None. This keeps one output entry per input pair.
-        return new Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.t>>(i.Item1, i.Item2, (FSharpOption<Evaluation.t>)null);
+        return new Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>(i.Item1, i.Item2, (FSharpOption<Evaluation.EvaluationResult>)null);
       }
     }
 
@@ -497,7 +497,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal partial class dw : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.t>>, FSharpOption<global::AlveNix.Cag.Common.NetworkMonitoring.SnmpMonitorStruct>>
+    internal partial class dw : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, FSharpOption<global::AlveNix.Cag.Common.NetworkMonitoring.SnmpMonitorStruct>>
     {
       public global::AlveNix.Cag.Common.NetworkMonitoring.SnmpGroupStruct group;
       public global::AlveNix.Cag.Common.NetworkMonitoring.SnmpDeviceStruct device;

@@ -33,9 +33,9 @@ namespace Snmp
             /// </summary>
             public override FSharpAsync<FSharpList<Tuple<Api.ValidatedRequest,FSharpOption<SnmpPacket>>>> Invoke(Unit unitVar)
             {
-              FSharpList<Api.Request> list = ListModule.Filter<Api.Request>(new Api.RequestFilter(), ListModule.Map<Api.ValidatedRequest, Api.Request>(new Api.RequestExtractor(), ListModule.Filter<Api.ValidatedRequest>(new Api.ValidatedRequestFilter(), this.validatedRequests)));
+              FSharpList<Api.Request> list = ListModule.Filter<Api.Request>(new Api.cy(), ListModule.Map<Api.ValidatedRequest, Api.Request>(new Api.cz(), ListModule.Filter<Api.ValidatedRequest>(new Api.da(), this.validatedRequests)));
               // The collector gets this.validatedRequests in full, not the sent subset.
-              return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<SnmpPacket>, FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>(Api.Send<SnmpPacket>(this.udp, list, (FSharpFunc<Api.Request, byte[]>) new Api.PacketEncoder(),(FSharpFunc<byte[], FSharpOption<Tuple<int, SnmpPacket>>>) new Api.RequestListDecoder(list)), (FSharpFunc<FSharpList<SnmpPacket>, FSharpAsync<FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>>) new Api.ResponseCollector(this.validatedRequests));
+              return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<SnmpPacket>, FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>(Api.Send<SnmpPacket>(this.udp, list, (FSharpFunc<Api.Request, byte[]>) new Api.db(),(FSharpFunc<byte[], FSharpOption<Tuple<int, SnmpPacket>>>) new Api.dd(list)), (FSharpFunc<FSharpList<SnmpPacket>, FSharpAsync<FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>>) new Api.dg(this.validatedRequests));
             }
         }
         /// <summary>
@@ -54,7 +54,7 @@ namespace Snmp
 
             public override bool Invoke(Api.Request i)
             {
-              return Api.GetRequestIdentity(i).gw == this.id;
+              return Api.GetRequestIdentity(i).id == this.id;
             }
         }
         [Serializable]
@@ -113,8 +113,8 @@ namespace Snmp
             public override byte[] Invoke(Api.Request i)
             {
               SnmpV3Packet snmpV3Packet = SnmpV3Packet.DiscoveryRequest();
-              snmpV3Packet.ScopedPdu.RequestId = Api.GetRequestIdentity(i).gw;
-              snmpV3Packet.MessageId = Api.GetRequestIdentity(i).gw;
+              snmpV3Packet.ScopedPdu.RequestId = Api.GetRequestIdentity(i).id;
+              snmpV3Packet.MessageId = Api.GetRequestIdentity(i).id;
               return snmpV3Packet.encode();
             }
         }
@@ -151,7 +151,7 @@ namespace Snmp
 
             public override int Invoke(Api.ValidatedRequest i)
             {
-              return Api.GetRequestIdentity(Api.UnwrapRequest(i)).gw;
+              return Api.GetRequestIdentity(Api.UnwrapRequest(i)).id;
             }
         }
         /// <summary>
@@ -208,7 +208,7 @@ namespace Snmp
               Api.V3AgentEngineData agentEngineData = new Api.V3AgentEngineData(octetString, engineBoots, engineTime, maxMessageSize);
               // hu through hx are carried over unchanged, and the rebuilt request is always
               // wrapped as Good.
-              return Api.ValidatedRequest.NewGood(Api.Request.NewV3Request(new Api.V3RequestData(v3RequestData.hu, v3RequestData.hv, v3RequestData.hw, v3RequestData.hx, FSharpOption<Api.V3AgentEngineData>.Some(agentEngineData))));
+              return Api.ValidatedRequest.NewGood(Api.Request.NewV3Request(new Api.V3RequestData(v3RequestData.Data, v3RequestData.ID, v3RequestData.context, v3RequestData.SecurityData, FSharpOption<Api.V3AgentEngineData>.Some(agentEngineData))));
             }
         }
         /// <summary>
@@ -286,7 +286,7 @@ namespace Snmp
                 {
                   FSharpOption<SnmpPacket> fsharpOption1 = fsharpOption;
                     Api.Request request = good.item;
-                  return Api.gt(i, request, fsharpOption1.Value, null);
+                  return Api.gu(i, request, fsharpOption1.Value, null);
                 }
               }
               return new Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>(i.Item1, i.Item2, (FSharpOption<Evaluation.EvaluationResult>) null);
@@ -366,7 +366,7 @@ namespace Snmp
               Api.IdInfo requestIndentity = i.Item1.GetRequestIndentity();
               this.group.Name = requestIndentity.gz;
               this.device.Name = requestIndentity.ha;
-              this.device.IPAddress = requestIndentity.hc;
+              this.device.IPAddress = requestIndentity.Target;
               this.device.SnmpVersion = requestIndentity.hd;
               this.device.IsEnabled = requestIndentity.hb;
               SnmpDeviceStruct snmpDeviceStruct1 = this.device;
@@ -404,7 +404,7 @@ namespace Snmp
                 else
                   str = fsharpOption.Value;
                 snmpDeviceStruct.Community = str;
-                return Api.createMonitorStruct(v2RequestData.hs, i.Item2, i.Item3);
+                return Api.createMonitorStruct(v2RequestData.Data, i.Item2, i.Item3);
               }
               // Any request that is neither V2 nor V3 is handled as V1 here.
               if (!(request2 is Api.Request.V3Request))
@@ -419,7 +419,7 @@ namespace Snmp
                 else
                   str = fsharpOption.Value;
                 snmpDeviceStruct.Community = str;
-                return Api.createMonitorStruct(v1RequestData.hp, i.Item2, i.Item3);
+                return Api.createMonitorStruct(v1RequestData.Data, i.Item2, i.Item3);
               }
               else
                 return Api.gv(this.device, i, request1, null);

@@ -48,7 +48,7 @@ namespace Snmp{
     
         public static FSharpFunc<string, FSharpList<Request>>Deserialize{
             get{
-                return ApiStartup.deserialize;
+                return Utilities.RequestHandlers.ParseRequests;
             }
         }
     
@@ -71,7 +71,7 @@ namespace Snmp{
     
         public static FSharpFunc<ValidatedRequest, FSharpOption<MonitorData>>GetValidatedRequestData{
             get{
-                return ApiStartup.getValidatedRequestData;
+                return Utilities.RequestHandlers.MonitorExtractor;
             }
         }
     
@@ -183,7 +183,7 @@ namespace Snmp{
     
         public static FSharpFunc<FSharpList<Request>, FSharpList<Request>>AssignID{
             get{
-                return ApiStartup.assignID;
+                return Utilities.RequestHandlers.RequestMapper;
             }
         }
     
@@ -224,7 +224,7 @@ namespace Snmp{
         /// None when the reply is to be dropped.
         /// </summary>
         public static FSharpAsync<FSharpList<a>> Send<a>(UdpClient udp, FSharpList<Request> requests, FSharpFunc<Request, byte[]> enc, FSharpFunc<byte[], FSharpOption<Tuple<int, a>>> dec){
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<a>>(new Api.SendBody<a>(udp, requests, enc, dec));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<a>>(new Api.cx<a>(udp, requests, enc, dec));
         }
     
         /// <summary>
@@ -330,7 +330,7 @@ namespace Snmp{
         internal static FSharpOption<Tuple<int, SnmpPacket>>decodeV3Response(FSharpList<Request> valid, byte[] i, Unit unitVar){
             SnmpV3Packet probe = new SnmpV3Packet();
             UserSecurityModel usm = probe.GetUSM(i, i.Length);
-            FSharpOption<Request> result = ListModule.TryFind<Request>(new Api.MessageIdMatches(probe.MessageId), valid);
+            FSharpOption<Request> result = ListModule.TryFind<Request>(new Api.MatchRequestIdPredicate(probe.MessageId), valid);
             if (result == null){
                 return null;
             }
@@ -365,11 +365,11 @@ namespace Snmp{
         }
     
         public static FSharpAsync<FSharpList<Tuple<ValidatedRequest, FSharpOption<SnmpPacket>>>>NetworkResults(UdpClient udp, FSharpList<ValidatedRequest> validatedRequests){
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<Tuple<ValidatedRequest, FSharpOption<SnmpPacket>>>>(new Api.NetworkResultsBody(udp, validatedRequests));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<Tuple<ValidatedRequest, FSharpOption<SnmpPacket>>>>(new Api.dh(udp, validatedRequests));
         }
     
         public static FSharpAsync<FSharpList<ValidatedRequest>>DiscoverV3(UdpClient udp, FSharpList<ValidatedRequest> validatedRequests){
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<ValidatedRequest>>(new Api.DiscoverV3Body(udp, validatedRequests));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<ValidatedRequest>>(new Api.dr(udp, validatedRequests));
         }
     
         /// <summary>
