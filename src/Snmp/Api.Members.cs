@@ -381,8 +381,8 @@ namespace Snmp
             collector.PostAndAsyncReply(FSharpFunc<FSharpAsyncReplyChannel<FSharpList<byte[]>>, CollectorMsg>.FromConverter(CollectorMsg.NewCollect), null)))));
         return builder.Bind(collect, FSharpFunc<FSharpList<byte[]>, FSharpAsync<FSharpList<a>>>.FromConverter(datagrams => {
           FSharpList<FSharpOption<Tuple<int, a>>> answered = ListModule.Filter(FSharpFunc<FSharpOption<Tuple<int, a>>, bool>.FromConverter(r => r != null && m.ContainsKey(r.Value.Item1)), ListModule.Map(dec, datagrams));
-          FSharpList<FSharpOption<Tuple<int, int>>> pending = ListModule.Map(FSharpFunc<int, FSharpOption<Tuple<int, int>>>.FromConverter(k => FSharpOption<Tuple<int, int>>.Some(new Tuple<int, int>(k, k))),
-            ListModule.Filter(FSharpFunc<int, bool>.FromConverter(k => !ListModule.Exists(FSharpFunc<FSharpOption<Tuple<int, a>>, bool>.FromConverter(r => r.Value.Item1 == k), answered)), SeqModule.ToList(m.Keys)));
+          FSharpList<FSharpOption<Tuple<int, Unit>>> pending = SeqModule.ToList(SeqModule.Map(FSharpFunc<int, FSharpOption<Tuple<int, Unit>>>.FromConverter(k =>
+            ListModule.Exists(FSharpFunc<FSharpOption<Tuple<int, a>>, bool>.FromConverter(r => r.Value.Item1 == k), answered) ? null : FSharpOption<Tuple<int, Unit>>.Some(new Tuple<int, Unit>(k, null))), m.Keys));
           FSharpList<a> results = ListModule.Append(xr, ListModule.Map(FSharpFunc<FSharpOption<Tuple<int, a>>, a>.FromConverter(r => r.Value.Item2), answered));
           return Api.collectLoop(dec, collector, timer, Api.filterSendMap(m, pending), results);
         }));

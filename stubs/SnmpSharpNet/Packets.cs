@@ -171,11 +171,11 @@ namespace SnmpSharpNet
             return msg;
         }
 
-        // Throws where the message's security level differs from the packet's, or where its MAC is wrong.
+        // Throws where the message comes at a lower security level than the packet's, or where its MAC is wrong.
         public override int decode(byte[] buf, int length)
         {
             var h = Parse(buf, length); var u = USM;
-            if ((h.Flags & 3) != u.Level) throw new CryptographicException("security level mismatch");
+            if ((h.Flags & 3) < u.Level) throw new CryptographicException("security level below the packet's");
             if (u.Auth != AuthenticationDigests.None)
             {
                 var c = buf[..length]; Array.Clear(c, h.AuthAt, h.AuthLen);

@@ -67,20 +67,15 @@ public class ApiTests
     static FSharpFunc<int, int> Id = FSharpFunc<int, int>.FromConverter(x => x);
 
     [Fact]
-    public void MarryUpPairsInReverseOrderWithNoneWhereNothingMatches()
+    public void MarryUpPairsInReverseOrderWithNoneWhereNothingMatchesAndOneReplyTwice()
     {
         var pairs = Api.marryUp(ListModule.OfSeq(new[] { 1, 2, 3 }), Id, new[] { 3, 1 }, FSharpFunc<int, int>.FromConverter(x => x == 3 ? 1 : x), FSharpList<Tuple<int, FSharpOption<int>>>.Empty).ToList();
         Assert.Equal(new[] { 3, 2, 1 }, pairs.Select(p => p.Item1));
         Assert.Null(pairs[0].Item2);
         Assert.Null(pairs[1].Item2);
         Assert.Equal(3, pairs[2].Item2.Value);
-    }
-
-    [Fact]
-    public void MarryUpPairsOneReplyTwice()
-    {
-        var pairs = Api.marryUp(ListModule.OfSeq(new[] { 7, 7 }), Id, new[] { 7 }, Id, FSharpList<Tuple<int, FSharpOption<int>>>.Empty);
-        Assert.All(pairs, p => Assert.Equal(7, p.Item2.Value));
+        var twice = Api.marryUp(ListModule.OfSeq(new[] { 7, 7 }), Id, new[] { 7 }, Id, FSharpList<Tuple<int, FSharpOption<int>>>.Empty);
+        Assert.All(twice, p => Assert.Equal(7, p.Item2.Value));
     }
 
     [Fact]

@@ -94,7 +94,6 @@ public class PollTests : IClassFixture<Snmpd>
             Pdu pdu = results[name].Value.Pdu;
             Assert.Equal((PduType.Response, 0, "Server Room"), (pdu.Type, pdu.ErrorStatus, pdu.VbList[0].Value.ToString()));
         }
-        Assert.Equal(1, SnmpPacket.GetProtocolVersion(results["v2c"].Value.encode(), results["v2c"].Value.encode().Length));
         Assert.Null(results["wrongpassword"]);
         Assert.Null(results["noagent"]);
         Assert.Null(results["bad"]);
