@@ -25,7 +25,7 @@ public sealed class Snmpd : IDisposable
         foreach (string a in new[] { "-f", "-Lo", "-C", "-c", Path.Combine(root, "stubs/snmpd.conf"), "-p", dir + "/pid", "--persistentDir=" + dir, "-M", "/nonexistent", "-m", "" })
             start.ArgumentList.Add(a);
         Process.Start(start).BeginOutputReadLine();
-        while (!File.Exists(dir + "/pid")) Thread.Sleep(50);
+        for (int i = 0; i < 200 && !File.Exists(dir + "/pid"); i++) Thread.Sleep(50);
         Thread.Sleep(300);
     }
 
