@@ -34,7 +34,7 @@ namespace Snmp
     }
 
     public static bool ruleEnabled<a>(ValidatedRequest request, a _arg1){
-      FSharpOption<MonitorData> data = GetRequestData(UnwrapRequest(request));
+      FSharpOption<MonitorData> data = GetValidatedRequestData.Invoke(request);
       return data != null && data.Value.Rule.IsEnabled;
     }
 
