@@ -235,7 +235,7 @@ namespace Snmp
         }
         
         public static Boolean IsV3Request(Request request) {
-            if ( request.IsV2Request ) {
+            if ( request.IsV1Request || request.IsV2Request ) {
                 return false;
             } else {
                 return true;

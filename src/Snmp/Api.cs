@@ -137,10 +137,10 @@ namespace Snmp{
         }
     
         /// <summary>
-        /// Returns true for every request that is not a V2Request.
+        /// Returns true only for a V3Request.
         /// </summary>
         public static bool IsV3Request(Request _arg1){
-            return !(_arg1 is Request.V2Request);
+            return _arg1 is Request.V3Request;
         }
     
         public static bool IsValid(ValidatedRequest _arg1){

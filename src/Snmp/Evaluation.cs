@@ -33,9 +33,8 @@ namespace Snmp
             }
             if (opAndBaseValue_0.IsNEq)
             {
-                // Structural equality compares text with case, so "Up" != "up" is true even though
-                // "Up" == "up" is also true.
-                return !(value.Equals(a, LanguagePrimitives.GenericEqualityComparer));
+                // The negation of the equal rule, so text differing only by case is not unequal.
+                return !Matches(Op.Eq, a, value);
             }
             if (opAndBaseValue_0.IsGT)
             {

@@ -37,6 +37,7 @@ public class ApiTests
         Assert.Equal(new[] { 0, 0, 0, 1, 1, 1, 1 }, r.Select(x => Api.GetRequestIdentity(x).gx));
         Assert.Equal(new[] { 0, 0, 1, 0, 1, 2, 3 }, r.Select(x => Api.GetRequestIdentity(x).gy));
         Assert.Equal(new[] { 0, 0, 1, 2, 2, 2, 2 }, r.Select(x => x.Tag));
+        Assert.Equal(new[] { false, false, false, true, true, true, true }, r.Select(Api.IsV3Request));
         var v1 = ((Api.Request.V1Request)r[1]).Item;
         Assert.Equal(("core", "r1", true, "127.0.0.1", 1, "d1", true, 2), (v1.ID.gz, v1.ID.ha, v1.ID.hb, v1.ID.Target, v1.ID.hd, v1.ID.he.Value, v1.ID.hg, v1.ID.hi));
         Assert.Null(v1.ID.hf);

@@ -43,7 +43,7 @@ public class EvaluationTests
     public void TextCaseDependsOnOperator()
     {
         Assert.True(Text("== up", "UP"));
-        Assert.True(Text("!= up", "UP"));
+        Assert.False(Text("!= up", "UP"));
         Assert.False(Text("!= up", "up"));
         Assert.True(Text("startswith LIN", "linux"));
         Assert.True(Text("endswith UX", "linux"));
