@@ -65,8 +65,8 @@ public class PollTests : IClassFixture<Snmpd>
         var discovered = Run(Api.DiscoverV3(udp, validated)).ToDictionary(Name);
         foreach (string name in new[] { "noauth", "md5des", "shaaes", "sha256" })
         {
-            var timing = ((Api.Request.V3Request)Api.UnwrapRequest(discovered[name])).Item.Timing.Value;
-            Assert.True(timing.EngineId.ToArray().Length >= 5 && timing.EngineBoots > 0 && timing.EngineTime >= 0 && timing.MaxMessageSize > 0);
+            var engine = timing(discovered[name]);
+            Assert.True(engine.EngineId.ToArray().Length >= 5 && engine.EngineBoots > 0 && engine.EngineTime >= 0 && engine.MaxMessageSize > 0);
         }
         Assert.Equal(timing(discovered["noauth"]).EngineId.ToArray(), timing(discovered["sha256"]).EngineId.ToArray());
         foreach (Api.ValidatedRequest r in validated.Where(r => Name(r) == "v1" || Name(r) == "v2c" || Name(r) == "bad"))
