@@ -39,7 +39,7 @@ namespace Snmp
             }
         }
         /// <summary>
-        /// True for a request whose identity gw value equals id, the value the discovery encoder
+        /// True for a request whose identity's id equals id, the value the discovery encoder
         /// writes into both packet ids.
         /// </summary>
         [Serializable]
@@ -99,7 +99,7 @@ namespace Snmp
         }
         /// <summary>
         /// Builds a bare v3 discovery packet for one request. Request id and message id both get
-        /// the request's gw value. The decoder keys replies by message id and the matcher by scoped
+        /// the request's id. The decoder keys replies by message id and the matcher by scoped
         /// PDU request id, so both ids must carry it.
         /// </summary>
         [Serializable]
@@ -138,7 +138,7 @@ namespace Snmp
             }
         }
         /// <summary>
-        /// Key for marryUp on the request side. It is the same gw value the discovery encoder wrote
+        /// Key for marryUp on the request side. It is the same id the discovery encoder wrote
         /// into both packet ids.
         /// </summary>
         [Serializable]
@@ -155,8 +155,7 @@ namespace Snmp
             }
         }
         /// <summary>
-        /// Reads the scoped PDU request id, which the discovery encoder set to the request's gw
-        /// value.
+        /// Reads the scoped PDU request id, which the discovery encoder set to the request's id.
         /// </summary>
         [Serializable]
         internal sealed class PacketRequestIdSelector : FSharpFunc<SnmpV3Packet,int>
@@ -206,8 +205,8 @@ namespace Snmp
               Api.Request.V3Request v3Request = (Api.Request.V3Request) request1;
               Api.V3RequestData v3RequestData = v3Request.item;
               Api.V3AgentEngineData agentEngineData = new Api.V3AgentEngineData(octetString, engineBoots, engineTime, maxMessageSize);
-              // hu through hx are carried over unchanged, and the rebuilt request is always
-              // wrapped as Good.
+              // Data, ID, context and SecurityData are carried over unchanged, and the rebuilt
+              // request is always wrapped as Good.
               return Api.ValidatedRequest.NewGood(Api.Request.NewV3Request(new Api.V3RequestData(v3RequestData.Data, v3RequestData.ID, v3RequestData.context, v3RequestData.SecurityData, FSharpOption<Api.V3AgentEngineData>.Some(agentEngineData))));
             }
         }
@@ -364,13 +363,13 @@ namespace Snmp
             public override FSharpOption<SnmpMonitorStruct> Invoke(Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>> i)
             {
               Api.IdInfo requestIndentity = i.Item1.GetRequestIndentity();
-              this.group.Name = requestIndentity.gz;
-              this.device.Name = requestIndentity.ha;
+              this.group.Name = requestIndentity.GroupName;
+              this.device.Name = requestIndentity.DeviceName;
               this.device.IPAddress = requestIndentity.Target;
-              this.device.SnmpVersion = requestIndentity.hd;
-              this.device.IsEnabled = requestIndentity.hb;
+              this.device.SnmpVersion = requestIndentity.SnmpVersion;
+              this.device.IsEnabled = requestIndentity.IsEnabled;
               SnmpDeviceStruct snmpDeviceStruct1 = this.device;
-              FSharpOption<string> fsharpOption1 = requestIndentity.he;
+              FSharpOption<string> fsharpOption1 = requestIndentity.DeviceUID;
               string str1;
               // A None option becomes null in the struct. MonitorUID and Community below follow
               // the same rule.
@@ -380,16 +379,16 @@ namespace Snmp
                 str1 = fsharpOption1.Value;
               snmpDeviceStruct1.DeviceUID = str1;
               SnmpDeviceStruct snmpDeviceStruct2 = this.device;
-              FSharpOption<string> fsharpOption2 = requestIndentity.hf;
+              FSharpOption<string> fsharpOption2 = requestIndentity.MonitorUID;
               string str2;
               if (fsharpOption2 == null)
                 str2 = (string) null;
               else
                 str2 = fsharpOption2.Value;
               snmpDeviceStruct2.MonitorUID = str2;
-              this.device.SendsEmail = requestIndentity.hg;
-              this.device.CreatesTicket = requestIndentity.hh;
-              this.device.Severity = requestIndentity.hi;
+              this.device.SendsEmail = requestIndentity.SendsEmail;
+              this.device.CreatesTicket = requestIndentity.CreatesTicket;
+              this.device.Severity = requestIndentity.Severity;
               Api.Request request1 = Api.GetRequest(i.Item1);
               Api.Request request2 = request1;
               if (request2 is Api.Request.V2Request)
@@ -397,7 +396,7 @@ namespace Snmp
                 Api.Request.V2Request v2Request = (Api.Request.V2Request) request1;
                 Api.V2RequestData v2RequestData = v2Request.item;
                 SnmpDeviceStruct snmpDeviceStruct = this.device;
-                FSharpOption<string> fsharpOption = v2RequestData.ht;
+                FSharpOption<string> fsharpOption = v2RequestData.Community;
                 string str;
                 if (fsharpOption == null)
                   str = (string) null;
@@ -412,7 +411,7 @@ namespace Snmp
                 Api.Request.V1Request v1Request = (Api.Request.V1Request) request1;
                 Api.V1RequestData v1RequestData = v1Request.item;
                 SnmpDeviceStruct snmpDeviceStruct = this.device;
-                FSharpOption<string> fsharpOption = v1RequestData.hq;
+                FSharpOption<string> fsharpOption = v1RequestData.Community;
                 string str;
                 if (fsharpOption == null)
                   str = (string) null;

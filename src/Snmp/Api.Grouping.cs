@@ -9,21 +9,21 @@ namespace Snmp
   public static partial class Api
   {
     /// <summary>
-    /// Key selector for the inner grouping. It reads only gy from the identity of the first tuple
+    /// Key selector for the inner grouping. It reads only DeviceIndex from the identity of the first tuple
     /// item, so results whose packet or evaluation is None are grouped like any others.
     /// </summary>
     [Serializable]
-    internal sealed class RequestGyProjector : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, int> {
+    internal sealed class RequestDeviceIndexProjector : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, int> {
       [DebuggerNonUserCode]
-      internal RequestGyProjector() { }
+      internal RequestDeviceIndexProjector() { }
       public override int
         Invoke(Tuple<Snmp.Api.ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>> s)
-        => s.Item1.GetRequestIndentity().gy;
+        => s.Item1.GetRequestIndentity().DeviceIndex;
     }
 
     /// <summary>
-    /// Takes one already-keyed group (key, items) and splits its items by gy, keeping the outer key
-    /// unchanged. The result is (key, sequence of (gy, items)).
+    /// Takes one already-keyed group (key, items) and splits its items by DeviceIndex, keeping the outer key
+    /// unchanged. The result is (key, sequence of (DeviceIndex, items)).
     /// </summary>
     [Serializable]
     internal sealed class GroupByRequestKey : FSharpFunc<Tuple<int, IEnumerable<Tuple<Snmp.Api.ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>>, Tuple<int, IEnumerable<Tuple<int, IEnumerable<Tuple<Snmp.Api.ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>>>>> {
@@ -31,20 +31,19 @@ namespace Snmp
       internal GroupByRequestKey() { }
       public override Tuple<int, IEnumerable<Tuple<int, IEnumerable<Tuple<Snmp.Api.ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>>>>
         Invoke(Tuple<int, IEnumerable<Tuple<Snmp.Api.ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>> k)
-      => new Tuple<int, IEnumerable<Tuple<int, IEnumerable<Tuple<Snmp.Api.ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>>>>(k.Item1, SeqModule.GroupBy<Tuple<Snmp.Api.ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, int>(new RequestGyProjector(), k.Item2));
+      => new Tuple<int, IEnumerable<Tuple<int, IEnumerable<Tuple<Snmp.Api.ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>>>>(k.Item1, SeqModule.GroupBy<Tuple<Snmp.Api.ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, int>(new RequestDeviceIndexProjector(), k.Item2));
     }
 
     /// <summary>
-    /// Same input shape as RequestGyProjector, but selects gx, the other part of the identity.
+    /// Same input shape as RequestDeviceIndexProjector, but selects GroupIndex, the other part of the identity.
     /// </summary>
     [Serializable]
-    internal sealed class RequestGxProjector : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, int> {
+    internal sealed class RequestGroupIndexProjector : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, int> {
       [DebuggerNonUserCode]
-      internal RequestGxProjector() { }
+      internal RequestGroupIndexProjector() { }
       public override int
         Invoke(Tuple<Snmp.Api.ValidatedRequest, FSharpOption<SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>> k) {
-        var v = k.Item1;
-        return v.GetRequestIndentity().gx;
+        return k.Item1.GetRequestIndentity().GroupIndex;
       }
     }
   }

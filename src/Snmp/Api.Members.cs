@@ -23,13 +23,13 @@ namespace Snmp
 
     public static SnmpV1Packet createV1Packet(V1RequestData v1RequestData){
       SnmpV1Packet packet = new SnmpV1Packet();
-      if (v1RequestData.hq != null) packet.Community.Set(v1RequestData.hq.Value);
+      if (v1RequestData.Community != null) packet.Community.Set(v1RequestData.Community.Value);
       return packet;
     }
 
     public static SnmpV2Packet createV2Packet(V2RequestData v2RequestData){
       SnmpV2Packet packet = new SnmpV2Packet();
-      if (v2RequestData.ht != null) packet.Community.Set(v2RequestData.ht.Value);
+      if (v2RequestData.Community != null) packet.Community.Set(v2RequestData.Community.Value);
       return packet;
     }
 
@@ -124,7 +124,7 @@ namespace Snmp
     public static List<SnmpGroupStruct> CreateGroups(FSharpList<Tuple<ValidatedRequest, FSharpOption<SnmpPacket>>> results){
       FSharpTypeFunc toCSharpList = new Api.ListToListSpecializer();
       FSharpList<Tuple<ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>> evaluated = ListModule.Map(new Api.RuleEvaluator(), results);
-      IEnumerable<SnmpGroupStruct> groups = SeqModule.Map(new Api.GroupStructBuilder(toCSharpList), SeqModule.Map(new Api.GroupByRequestKey(), SeqModule.GroupBy(new Api.RequestGxProjector(), evaluated)));
+      IEnumerable<SnmpGroupStruct> groups = SeqModule.Map(new Api.GroupStructBuilder(toCSharpList), SeqModule.Map(new Api.GroupByRequestKey(), SeqModule.GroupBy(new Api.RequestGroupIndexProjector(), evaluated)));
       return ((FSharpFunc<FSharpList<SnmpGroupStruct>, List<SnmpGroupStruct>>)toCSharpList.Specialize<SnmpGroupStruct>()).Invoke(SeqModule.ToList(groups));
     }
 
@@ -398,11 +398,11 @@ namespace Snmp
       public override FSharpList<Request> Invoke(string json){
         List<Request> requests = new List<Request>();
         List<SnmpGroupStruct> groups = JsonConvert.DeserializeObject<List<SnmpGroupStruct>>(json);
-        for (int gx = 0; gx < groups.Count; gx++){
-          SnmpGroupStruct g = groups[gx];
-          for (int gy = 0; gy < g.Devices.Count; gy++){
-            SnmpDeviceStruct d = g.Devices[gy];
-            IdInfo id = new IdInfo(0, gx, gy, g.Name, d.Name, d.IsEnabled, d.IPAddress, d.SnmpVersion, Api.stringOption(d.DeviceUID), Api.stringOption(d.MonitorUID), d.SendsEmail, d.CreatesTicket, d.Severity);
+        for (int groupIndex = 0; groupIndex < groups.Count; groupIndex++){
+          SnmpGroupStruct g = groups[groupIndex];
+          for (int deviceIndex = 0; deviceIndex < g.Devices.Count; deviceIndex++){
+            SnmpDeviceStruct d = g.Devices[deviceIndex];
+            IdInfo id = new IdInfo(0, groupIndex, deviceIndex, g.Name, d.Name, d.IsEnabled, d.IPAddress, d.SnmpVersion, Api.stringOption(d.DeviceUID), Api.stringOption(d.MonitorUID), d.SendsEmail, d.CreatesTicket, d.Severity);
             foreach (SnmpMonitorStruct monitor in d.Monitors){
               FSharpOption<MonitorData> data = FSharpOption<MonitorData>.Some(new MonitorData(monitor.OID, new Rule(monitor.Rule, monitor.IsEnabled)));
               requests.Add(d.SnmpVersion == 2 ? Request.NewV2Request(new V2RequestData(id, data, Api.stringOption(d.Community)))
@@ -429,17 +429,17 @@ namespace Snmp
     {
       public override Request Invoke(int i, Request r){
         IdInfo x = Api.GetRequestIdentity(r);
-        IdInfo id = new IdInfo(i, x.gx, x.gy, x.gz, x.ha, x.hb, x.Target, x.hd, x.he, x.hf, x.hg, x.hh, x.hi);
+        IdInfo id = new IdInfo(i, x.GroupIndex, x.DeviceIndex, x.GroupName, x.DeviceName, x.IsEnabled, x.Target, x.SnmpVersion, x.DeviceUID, x.MonitorUID, x.SendsEmail, x.CreatesTicket, x.Severity);
         if (r is Request.V2Request){
           V2RequestData v2 = ((Request.V2Request)r).item;
-          return Request.NewV2Request(new V2RequestData(id, v2.Data, v2.ht));
+          return Request.NewV2Request(new V2RequestData(id, v2.Data, v2.Community));
         }
         if (r is Request.V3Request){
           V3RequestData v3 = ((Request.V3Request)r).item;
           return Request.NewV3Request(new V3RequestData(v3.Data, id, v3.context, v3.SecurityData, v3.Timing));
         }
         V1RequestData v1 = ((Request.V1Request)r).item;
-        return Request.NewV1Request(new V1RequestData(id, v1.Data, v1.hq));
+        return Request.NewV1Request(new V1RequestData(id, v1.Data, v1.Community));
       }
     }
 

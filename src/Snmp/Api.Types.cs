@@ -76,24 +76,24 @@ namespace Snmp
     [Serializable]
     public sealed class IdInfo
     {
-      public IdInfo(int id, int gx, int gy, string gz, string ha, bool hb, string target, int hd, FSharpOption<string> he, FSharpOption<string> hf, bool hg, bool hh, int hi)
+      public IdInfo(int id, int groupIndex, int deviceIndex, string groupName, string deviceName, bool isEnabled, string target, int snmpVersion, FSharpOption<string> deviceUID, FSharpOption<string> monitorUID, bool sendsEmail, bool createsTicket, int severity)
       {
-        this.id = id; this.gx = gx; this.gy = gy; this.gz = gz; this.ha = ha; this.hb = hb; Target = target;
-        this.hd = hd; this.he = he; this.hf = hf; this.hg = hg; this.hh = hh; this.hi = hi;
+        this.id = id; GroupIndex = groupIndex; DeviceIndex = deviceIndex; GroupName = groupName; DeviceName = deviceName; IsEnabled = isEnabled; Target = target;
+        SnmpVersion = snmpVersion; DeviceUID = deviceUID; MonitorUID = monitorUID; SendsEmail = sendsEmail; CreatesTicket = createsTicket; Severity = severity;
       }
       public int id { get; }
-      public int gx { get; }
-      public int gy { get; }
-      public string gz { get; }
-      public string ha { get; }
-      public bool hb { get; }
+      public int GroupIndex { get; }
+      public int DeviceIndex { get; }
+      public string GroupName { get; }
+      public string DeviceName { get; }
+      public bool IsEnabled { get; }
       public string Target { get; }
-      public int hd { get; }
-      public FSharpOption<string> he { get; }
-      public FSharpOption<string> hf { get; }
-      public bool hg { get; }
-      public bool hh { get; }
-      public int hi { get; }
+      public int SnmpVersion { get; }
+      public FSharpOption<string> DeviceUID { get; }
+      public FSharpOption<string> MonitorUID { get; }
+      public bool SendsEmail { get; }
+      public bool CreatesTicket { get; }
+      public int Severity { get; }
     }
 
     [Serializable]
@@ -107,19 +107,19 @@ namespace Snmp
     [Serializable]
     public sealed class V1RequestData
     {
-      public V1RequestData(IdInfo id, FSharpOption<MonitorData> data, FSharpOption<string> hq) { ID = id; Data = data; this.hq = hq; }
+      public V1RequestData(IdInfo id, FSharpOption<MonitorData> data, FSharpOption<string> community) { ID = id; Data = data; Community = community; }
       public IdInfo ID { get; }
       public FSharpOption<MonitorData> Data { get; }
-      public FSharpOption<string> hq { get; }
+      public FSharpOption<string> Community { get; }
     }
 
     [Serializable]
     public sealed class V2RequestData
     {
-      public V2RequestData(IdInfo id, FSharpOption<MonitorData> data, FSharpOption<string> ht) { ID = id; Data = data; this.ht = ht; }
+      public V2RequestData(IdInfo id, FSharpOption<MonitorData> data, FSharpOption<string> community) { ID = id; Data = data; Community = community; }
       public IdInfo ID { get; }
       public FSharpOption<MonitorData> Data { get; }
-      public FSharpOption<string> ht { get; }
+      public FSharpOption<string> Community { get; }
     }
 
     [Serializable]

@@ -34,15 +34,15 @@ public class ApiTests
     {
         var r = Requests();
         Assert.Equal(Enumerable.Range(0, 7), r.Select(x => Api.GetRequestIdentity(x).id));
-        Assert.Equal(new[] { 0, 0, 0, 1, 1, 1, 1 }, r.Select(x => Api.GetRequestIdentity(x).gx));
-        Assert.Equal(new[] { 0, 0, 1, 0, 1, 2, 3 }, r.Select(x => Api.GetRequestIdentity(x).gy));
+        Assert.Equal(new[] { 0, 0, 0, 1, 1, 1, 1 }, r.Select(x => Api.GetRequestIdentity(x).GroupIndex));
+        Assert.Equal(new[] { 0, 0, 1, 0, 1, 2, 3 }, r.Select(x => Api.GetRequestIdentity(x).DeviceIndex));
         Assert.Equal(new[] { 0, 0, 1, 2, 2, 2, 2 }, r.Select(x => x.Tag));
         Assert.Equal(new[] { false, false, false, true, true, true, true }, r.Select(Api.IsV3Request));
         var v1 = ((Api.Request.V1Request)r[1]).Item;
-        Assert.Equal(("core", "r1", true, "127.0.0.1", 1, "d1", true, 2), (v1.ID.gz, v1.ID.ha, v1.ID.hb, v1.ID.Target, v1.ID.hd, v1.ID.he.Value, v1.ID.hg, v1.ID.hi));
-        Assert.Null(v1.ID.hf);
-        Assert.Equal(("1.3.6.1.2.1.1.7.0", "> 5", false, "public"), (v1.Data.Value.Oid, v1.Data.Value.Rule.Expression, v1.Data.Value.Rule.IsEnabled, v1.hq.Value));
-        Assert.Equal("public", ((Api.Request.V2Request)r[2]).Item.ht.Value);
+        Assert.Equal(("core", "r1", true, "127.0.0.1", 1, "d1", true, 2), (v1.ID.GroupName, v1.ID.DeviceName, v1.ID.IsEnabled, v1.ID.Target, v1.ID.SnmpVersion, v1.ID.DeviceUID.Value, v1.ID.SendsEmail, v1.ID.Severity));
+        Assert.Null(v1.ID.MonitorUID);
+        Assert.Equal(("1.3.6.1.2.1.1.7.0", "> 5", false, "public"), (v1.Data.Value.Oid, v1.Data.Value.Rule.Expression, v1.Data.Value.Rule.IsEnabled, v1.Community.Value));
+        Assert.Equal("public", ((Api.Request.V2Request)r[2]).Item.Community.Value);
         var priv = ((Api.Request.V3Request)r[3]).Item;
         Assert.Equal("ctx", priv.context.Value);
         Assert.Null(priv.Timing);

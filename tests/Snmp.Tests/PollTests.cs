@@ -55,7 +55,7 @@ public class PollTests : IClassFixture<Snmpd>
 
     static T Run<T>(FSharpAsync<T> a) => FSharpAsync.RunSynchronously(a, null, null);
 
-    static string Name(Api.ValidatedRequest r) => r.GetRequestIndentity().ha;
+    static string Name(Api.ValidatedRequest r) => r.GetRequestIndentity().DeviceName;
 
     [Fact]
     public void DiscoverGivesEachGoodV3RequestItsEngine()
