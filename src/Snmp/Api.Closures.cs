@@ -33,9 +33,9 @@ namespace Snmp
             /// </summary>
             public override FSharpAsync<FSharpList<Tuple<Api.ValidatedRequest,FSharpOption<SnmpPacket>>>> Invoke(Unit unitVar)
             {
-              FSharpList<Api.Request> list = ListModule.Filter<Api.Request>(new Api.cy(), ListModule.Map<Api.ValidatedRequest, Api.Request>(new Api.cz(), ListModule.Filter<Api.ValidatedRequest>(new Api.da(), this.validatedRequests)));
+              FSharpList<Api.Request> list = ListModule.Filter<Api.Request>(new Api.RequestFilter(), ListModule.Map<Api.ValidatedRequest, Api.Request>(new Api.RequestExtractor(), ListModule.Filter<Api.ValidatedRequest>(new Api.ValidatedRequestFilter(), this.validatedRequests)));
               // The collector gets this.validatedRequests in full, not the sent subset.
-              return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<SnmpPacket>, FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>(Api.Send<SnmpPacket>(this.udp, list, (FSharpFunc<Api.Request, byte[]>) new Api.db(),(FSharpFunc<byte[], FSharpOption<Tuple<int, SnmpPacket>>>) new Api.dd(list)), (FSharpFunc<FSharpList<SnmpPacket>, FSharpAsync<FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>>) new Api.dg(this.validatedRequests));
+              return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<SnmpPacket>, FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>(Api.Send<SnmpPacket>(this.udp, list, (FSharpFunc<Api.Request, byte[]>) new Api.PacketEncoder(),(FSharpFunc<byte[], FSharpOption<Tuple<int, SnmpPacket>>>) new Api.RequestListDecoder(list)), (FSharpFunc<FSharpList<SnmpPacket>, FSharpAsync<FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>>) new Api.ResponseCollector(this.validatedRequests));
             }
         }
         /// <summary>
@@ -285,7 +285,7 @@ namespace Snmp
                 {
                   FSharpOption<SnmpPacket> fsharpOption1 = fsharpOption;
                     Api.Request request = good.item;
-                  return Api.gu(i, request, fsharpOption1.Value, null);
+                  return Api.evaluateRule(i, request, fsharpOption1.Value, null);
                 }
               }
               return new Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>(i.Item1, i.Item2, (FSharpOption<Evaluation.EvaluationResult>) null);
@@ -421,7 +421,7 @@ namespace Snmp
                 return Api.createMonitorStruct(v1RequestData.Data, i.Item2, i.Item3);
               }
               else
-                return Api.gv(this.device, i, request1, null);
+                return Api.createV3MonitorStruct(this.device, i, request1, null);
             }
         }
         /// <summary>

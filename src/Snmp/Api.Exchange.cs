@@ -11,17 +11,17 @@ namespace Snmp
   {
     /// <summary>
     /// This is the body of the collecting computation. It builds the encoded sends, starts the
-    /// retry awaiter against the mailbox, and then gathers the decoded replies through gs.
+    /// retry awaiter against the mailbox, and then gathers the decoded replies through collectLoop.
     /// </summary>
     [Serializable]
-    internal class cw<a> : FSharpFunc<FSharpMailboxProcessor<CollectorMsg>, FSharpAsync<FSharpList<a>>>
+    internal class CollectingBody<a> : FSharpFunc<FSharpMailboxProcessor<CollectorMsg>, FSharpAsync<FSharpList<a>>>
     {
        public global::System.Net.Sockets.UdpClient udp;
        public global::Microsoft.FSharp.Collections.FSharpList<Request> requests;
        public FSharpFunc<Request, byte[]> enc;
        public FSharpFunc<byte[], FSharpOption<Tuple<int, a>>> dec;
        public global::System.Net.IPEndPoint endpoint;
-       internal cw (global::System.Net.Sockets.UdpClient udp, global::Microsoft.FSharp.Collections.FSharpList<Request> requests, FSharpFunc<Request, byte[]> enc, FSharpFunc<byte[], FSharpOption<Tuple<int, a>>> dec, global::System.Net.IPEndPoint endpoint)
+       internal CollectingBody (global::System.Net.Sockets.UdpClient udp, global::Microsoft.FSharp.Collections.FSharpList<Request> requests, FSharpFunc<Request, byte[]> enc, FSharpFunc<byte[], FSharpOption<Tuple<int, a>>> dec, global::System.Net.IPEndPoint endpoint)
       {
         this.udp = udp;
         this.requests = requests;
@@ -33,7 +33,7 @@ namespace Snmp
       {
         // Sends are keyed by request id in a map. If two requests share an id, they collapse into
         // one entry, and sends.Count counts distinct ids, not requests.
-        FSharpMap<int, FSharpAsync<Unit>> sends = MapModule.OfList<int, FSharpAsync<Unit>>(ListModule.Map<Request, Tuple<int, FSharpAsync<Unit>>>(new Api.cj(udp, enc), requests));
+        FSharpMap<int, FSharpAsync<Unit>> sends = MapModule.OfList<int, FSharpAsync<Unit>>(ListModule.Map<Request, Tuple<int, FSharpAsync<Unit>>>(new Api.RequestSender(udp, enc), requests));
         global::System.Diagnostics.Stopwatch stopwatch = new global::System.Diagnostics.Stopwatch();
         // The timer starts before the retry awaiter is launched, so elapsed time covers the whole
         // exchange.
@@ -53,13 +53,13 @@ namespace Snmp
     /// the duration of one exchange.
     /// </summary>
     [Serializable]
-    internal class cx<a> : FSharpFunc<Unit, FSharpAsync<FSharpList<a>>>
+    internal class SendBody<a> : FSharpFunc<Unit, FSharpAsync<FSharpList<a>>>
     {
        public global::System.Net.Sockets.UdpClient udp;
        public global::Microsoft.FSharp.Collections.FSharpList<Request> requests;
        public FSharpFunc<Request, byte[]> enc;
        public FSharpFunc<byte[], FSharpOption<Tuple<int, a>>> dec;
-       internal cx (global::System.Net.Sockets.UdpClient udp, global::Microsoft.FSharp.Collections.FSharpList<Request> requests, FSharpFunc<Request, byte[]> enc, FSharpFunc<byte[], FSharpOption<Tuple<int, a>>> dec)
+       internal SendBody (global::System.Net.Sockets.UdpClient udp, global::Microsoft.FSharp.Collections.FSharpList<Request> requests, FSharpFunc<Request, byte[]> enc, FSharpFunc<byte[], FSharpOption<Tuple<int, a>>> dec)
       {
         this.udp = udp;
         this.requests = requests;
@@ -68,16 +68,16 @@ namespace Snmp
       }
       public override FSharpAsync<FSharpList<a>> Invoke (Unit unitVar)
       {
-        // This is a wildcard endpoint (any address, port 0), and it is passed down to gp.
+        // This is a wildcard endpoint (any address, port 0), and it is passed down to startSending.
         global::System.Net.IPEndPoint endpoint = new global::System.Net.IPEndPoint(global::System.Net.IPAddress.Any, 0);
         // Using disposes the collector mailbox when the collecting computation finishes. Any
         // message posted after that point is not processed.
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Using<FSharpMailboxProcessor<CollectorMsg>, FSharpList<a>>(FSharpMailboxProcessor<CollectorMsg>.Start(new Api.bw(), null), new Api.cw<a>(udp, requests, enc, dec, endpoint));
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Using<FSharpMailboxProcessor<CollectorMsg>, FSharpList<a>>(FSharpMailboxProcessor<CollectorMsg>.Start(new Api.CollectorBody(), null), new Api.CollectingBody<a>(udp, requests, enc, dec, endpoint));
       }
     }
 
     [Serializable]
-    internal class cy : FSharpFunc<Request, bool>
+    internal class RequestFilter : FSharpFunc<Request, bool>
     {
       public override bool Invoke (Request i)
       {
@@ -86,7 +86,7 @@ namespace Snmp
           Request.V3Request v3Request = (Request.V3Request)i;
           V3RequestData v3Data = v3Request.item;
           // A version 3 request is sent only once discovery has filled in the agent engine data.
-          // Without it, the encoder in db would fail when it reads usm.Value. Requests of every
+          // Without it, PacketEncoder would fail when it reads Timing.Value. Requests of every
           // other version always pass.
           return v3Data.Timing != null;
         }
@@ -95,7 +95,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class cz : FSharpFunc<ValidatedRequest, Request>
+    internal class RequestExtractor : FSharpFunc<ValidatedRequest, Request>
     {
       public override Request Invoke (ValidatedRequest i)
       {
@@ -104,7 +104,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class da : FSharpFunc<ValidatedRequest, bool>
+    internal class ValidatedRequestFilter : FSharpFunc<ValidatedRequest, bool>
     {
       public override bool Invoke (ValidatedRequest i)
       {
@@ -117,7 +117,7 @@ namespace Snmp
     /// and anything that is neither version 2c nor version 3 is cast as version 1.
     /// </summary>
     [Serializable]
-    internal class db : FSharpFunc<Request, byte[]>
+    internal class PacketEncoder : FSharpFunc<Request, byte[]>
     {
       public override byte[] Invoke (Request i)
       {
@@ -138,7 +138,7 @@ namespace Snmp
           V3RequestData v3Data = v3Request.item;
           global::SnmpSharpNet.SnmpV3Packet pkt3 = Api.createV3Packet(v3Data);
           // Boots, time and max message size come from the discovery reply. This branch relies on
-          // usm being Some, which the filter in cy guarantees for sent requests.
+          // Timing being Some, which RequestFilter guarantees for sent requests.
           pkt3.SetEngineTime(v3Data.Timing.Value.EngineBoots, v3Data.Timing.Value.EngineTime);
           pkt3.MaxMessageSize = v3Data.Timing.Value.MaxMessageSize;
           pkt3.ScopedPdu.Type = global::SnmpSharpNet.PduType.Get;
@@ -170,10 +170,10 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dc : FSharpFunc<Request, bool>
+    internal class MessageIdMatches : FSharpFunc<Request, bool>
     {
       public int id;
-      internal dc (int id)
+      internal MessageIdMatches (int id)
       {
         this.id = id;
       }
@@ -188,10 +188,10 @@ namespace Snmp
     /// unsupported version.
     /// </summary>
     [Serializable]
-    internal class dd : FSharpFunc<byte[], FSharpOption<Tuple<int, global::SnmpSharpNet.SnmpPacket>>>
+    internal class RequestListDecoder : FSharpFunc<byte[], FSharpOption<Tuple<int, global::SnmpSharpNet.SnmpPacket>>>
     {
       public FSharpList<Request> valid;
-      internal dd (FSharpList<Request> valid)
+      internal RequestListDecoder (FSharpList<Request> valid)
       {
         this.valid = valid;
       }
@@ -235,7 +235,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class de : FSharpFunc<ValidatedRequest, int>
+    internal class PollRequestKey : FSharpFunc<ValidatedRequest, int>
     {
       public override int Invoke (ValidatedRequest i)
       {
@@ -244,7 +244,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class df : FSharpFunc<global::SnmpSharpNet.SnmpPacket, int>
+    internal class PollReplyKey : FSharpFunc<global::SnmpSharpNet.SnmpPacket, int>
     {
       public override int Invoke (global::SnmpSharpNet.SnmpPacket i)
       {
@@ -253,16 +253,16 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dg : FSharpFunc<FSharpList<global::SnmpSharpNet.SnmpPacket>, FSharpAsync<FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>>>
+    internal class ResponseCollector : FSharpFunc<FSharpList<global::SnmpSharpNet.SnmpPacket>, FSharpAsync<FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>>>
     {
       public FSharpList<ValidatedRequest> validatedRequests;
-      internal dg (FSharpList<ValidatedRequest> validatedRequests)
+      internal ResponseCollector (FSharpList<ValidatedRequest> validatedRequests)
       {
         this.validatedRequests = validatedRequests;
       }
       public override FSharpAsync<FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>> Invoke (FSharpList<global::SnmpSharpNet.SnmpPacket> _arg1)
       {
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>>(Api.marryUp<ValidatedRequest, int, global::SnmpSharpNet.SnmpPacket>(validatedRequests, new Api.de(), _arg1, new Api.df(), FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>.Empty));
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>>(Api.marryUp<ValidatedRequest, int, global::SnmpSharpNet.SnmpPacket>(validatedRequests, new Api.PollRequestKey(), _arg1, new Api.PollReplyKey(), FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>.Empty));
       }
     }
 
@@ -271,11 +271,11 @@ namespace Snmp
     /// validated requests by request id.
     /// </summary>
     [Serializable]
-    internal class dh : FSharpFunc<Unit, FSharpAsync<FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>>>
+    internal class NetworkResultsBody : FSharpFunc<Unit, FSharpAsync<FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>>>
     {
       public global::System.Net.Sockets.UdpClient udp;
       public FSharpList<ValidatedRequest> validatedRequests;
-      internal dh (global::System.Net.Sockets.UdpClient udp, FSharpList<ValidatedRequest> validatedRequests)
+      internal NetworkResultsBody (global::System.Net.Sockets.UdpClient udp, FSharpList<ValidatedRequest> validatedRequests)
       {
         this.udp = udp;
         this.validatedRequests = validatedRequests;
@@ -285,15 +285,15 @@ namespace Snmp
         // Order matters here. Bad requests are dropped, the rest are unwrapped, and then version 3
         // requests still lacking engine data are removed. The reply decoder is handed this same
         // list, so it sees only what was actually sent.
-        FSharpList<Request> sendable = ListModule.Filter<Request>(new Api.cy(), ListModule.Map<ValidatedRequest, Request>(new Api.cz(), ListModule.Filter<ValidatedRequest>(new Api.da(), validatedRequests)));
+        FSharpList<Request> sendable = ListModule.Filter<Request>(new Api.RequestFilter(), ListModule.Map<ValidatedRequest, Request>(new Api.RequestExtractor(), ListModule.Filter<ValidatedRequest>(new Api.ValidatedRequestFilter(), validatedRequests)));
         // The pairing step receives the full validatedRequests list, not just the sendable subset.
         // Requests that were never sent are still matched against the replies by request id.
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<global::SnmpSharpNet.SnmpPacket>, FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>>(Api.Send<global::SnmpSharpNet.SnmpPacket>(udp, sendable, new Api.db(), new Api.dd(sendable)), new Api.dg(validatedRequests));
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<global::SnmpSharpNet.SnmpPacket>, FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>>>(Api.Send<global::SnmpSharpNet.SnmpPacket>(udp, sendable, new Api.PacketEncoder(), new Api.RequestListDecoder(sendable)), new Api.ResponseCollector(validatedRequests));
       }
     }
 
     [Serializable]
-    internal class di : FSharpFunc<ValidatedRequest, Request>
+    internal class DiscoveryUnwrapper : FSharpFunc<ValidatedRequest, Request>
     {
       public override Request Invoke (ValidatedRequest i)
       {
@@ -302,7 +302,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dj : FSharpFunc<ValidatedRequest, bool>
+    internal class DiscoveryFilter : FSharpFunc<ValidatedRequest, bool>
     {
       public override bool Invoke (ValidatedRequest i)
       {
@@ -318,7 +318,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dk : FSharpFunc<Request, byte[]>
+    internal class DiscoveryEncoder : FSharpFunc<Request, byte[]>
     {
       public override byte[] Invoke (Request i)
       {
@@ -332,7 +332,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dl : FSharpFunc<byte[], FSharpOption<Tuple<int, global::SnmpSharpNet.SnmpV3Packet>>>
+    internal class DiscoveryDecoder : FSharpFunc<byte[], FSharpOption<Tuple<int, global::SnmpSharpNet.SnmpV3Packet>>>
     {
       public override FSharpOption<Tuple<int, global::SnmpSharpNet.SnmpV3Packet>> Invoke (byte[] i)
       {
@@ -344,7 +344,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dm : FSharpFunc<ValidatedRequest, int>
+    internal class DiscoveryRequestKey : FSharpFunc<ValidatedRequest, int>
     {
       public override int Invoke (ValidatedRequest i)
       {
@@ -353,7 +353,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dn : FSharpFunc<global::SnmpSharpNet.SnmpV3Packet, int>
+    internal class DiscoveryReplyKey : FSharpFunc<global::SnmpSharpNet.SnmpV3Packet, int>
     {
       public override int Invoke (global::SnmpSharpNet.SnmpV3Packet i)
       {
@@ -363,14 +363,14 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dp : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpV3Packet>>, ValidatedRequest>
+    internal class DiscoveryEngineApplier : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpV3Packet>>, ValidatedRequest>
     {
       public override ValidatedRequest Invoke (Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpV3Packet>> tupledArg)
       {
         ValidatedRequest good = tupledArg.Item1;
         FSharpOption<global::SnmpSharpNet.SnmpV3Packet> response = tupledArg.Item2;
         // With no discovery reply, the request is returned unchanged, so a version 3 request keeps
-        // usm as None. The filter in cy then leaves it out of the get phase.
+        // Timing as None. RequestFilter then leaves it out of the get phase.
         if (response == null)
         {
           return good;
@@ -385,7 +385,7 @@ namespace Snmp
         {
           Request.V3Request v3Request = (Request.V3Request)request;
           V3RequestData v3Data = v3Request.item;
-          // Only the engine data is replaced; varbind, id, context and security parameters are
+          // Only the engine data is replaced; Data, ID, context and SecurityData are
           // carried over as they were. Non-version 3 requests pass through untouched.
           return ValidatedRequest.NewGood(Request.NewV3Request(new V3RequestData(v3Data.Data, v3Data.ID, v3Data.context, v3Data.SecurityData, FSharpOption<V3AgentEngineData>.Some(new V3AgentEngineData(item1, item2, item3, item4)))));
         }
@@ -394,17 +394,17 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dq : FSharpFunc<FSharpList<global::SnmpSharpNet.SnmpV3Packet>, FSharpAsync<FSharpList<ValidatedRequest>>>
+    internal class DiscoveryCollector : FSharpFunc<FSharpList<global::SnmpSharpNet.SnmpV3Packet>, FSharpAsync<FSharpList<ValidatedRequest>>>
     {
       public FSharpList<ValidatedRequest> validatedRequests;
-      internal dq (FSharpList<ValidatedRequest> validatedRequests)
+      internal DiscoveryCollector (FSharpList<ValidatedRequest> validatedRequests)
       {
         this.validatedRequests = validatedRequests;
       }
       public override FSharpAsync<FSharpList<ValidatedRequest>> Invoke (FSharpList<global::SnmpSharpNet.SnmpV3Packet> _arg1)
       {
-        FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpV3Packet>>> squishedList = Api.marryUp<ValidatedRequest, int, global::SnmpSharpNet.SnmpV3Packet>(validatedRequests, new Api.dm(), _arg1, new Api.dn(), FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpV3Packet>>>.Empty);
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<FSharpList<ValidatedRequest>>(SeqModule.ToList<ValidatedRequest>(SeqModule.Map<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpV3Packet>>, ValidatedRequest>(new Api.dp(), squishedList)));
+        FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpV3Packet>>> squishedList = Api.marryUp<ValidatedRequest, int, global::SnmpSharpNet.SnmpV3Packet>(validatedRequests, new Api.DiscoveryRequestKey(), _arg1, new Api.DiscoveryReplyKey(), FSharpList<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpV3Packet>>>.Empty);
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<FSharpList<ValidatedRequest>>(SeqModule.ToList<ValidatedRequest>(SeqModule.Map<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpV3Packet>>, ValidatedRequest>(new Api.DiscoveryEngineApplier(), squishedList)));
       }
     }
 
@@ -413,11 +413,11 @@ namespace Snmp
     /// parameters from its reply.
     /// </summary>
     [Serializable]
-    internal class dr : FSharpFunc<Unit, FSharpAsync<FSharpList<ValidatedRequest>>>
+    internal class DiscoverV3Body : FSharpFunc<Unit, FSharpAsync<FSharpList<ValidatedRequest>>>
     {
       public global::System.Net.Sockets.UdpClient udp;
       public FSharpList<ValidatedRequest> validatedRequests;
-      internal dr (global::System.Net.Sockets.UdpClient udp, FSharpList<ValidatedRequest> validatedRequests)
+      internal DiscoverV3Body (global::System.Net.Sockets.UdpClient udp, FSharpList<ValidatedRequest> validatedRequests)
       {
         this.udp = udp;
         this.validatedRequests = validatedRequests;
@@ -425,14 +425,14 @@ namespace Snmp
       public override FSharpAsync<FSharpList<ValidatedRequest>> Invoke (Unit unitVar)
       {
         // Discovery works on the original validatedRequests. Its result is the whole list, each
-        // item enriched where a reply arrived, and it feeds the get phase in dh.
-        FSharpList<Request> discoverable = ListModule.Map<ValidatedRequest, Request>(new Api.di(), ListModule.Filter<ValidatedRequest>(new Api.dj(), validatedRequests));
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<global::SnmpSharpNet.SnmpV3Packet>, FSharpList<ValidatedRequest>>(Api.Send<global::SnmpSharpNet.SnmpV3Packet>(udp, discoverable, new Api.dk(), new Api.dl()), new Api.dq(validatedRequests));
+        // item enriched where a reply arrived, and it feeds the get phase in NetworkResultsBody.
+        FSharpList<Request> discoverable = ListModule.Map<ValidatedRequest, Request>(new Api.DiscoveryUnwrapper(), ListModule.Filter<ValidatedRequest>(new Api.DiscoveryFilter(), validatedRequests));
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<global::SnmpSharpNet.SnmpV3Packet>, FSharpList<ValidatedRequest>>(Api.Send<global::SnmpSharpNet.SnmpV3Packet>(udp, discoverable, new Api.DiscoveryEncoder(), new Api.DiscoveryDecoder()), new Api.DiscoveryCollector(validatedRequests));
       }
     }
 
     [Serializable]
-    internal class ds : FSharpFunc<string, string>
+    internal class TextIdentity : FSharpFunc<string, string>
     {
       public override string Invoke (string x)
       {
@@ -441,7 +441,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class dt : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>, Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>
+    internal class ResultEvaluator : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>>, Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>
     {
       public override Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>> Invoke (Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>> i)
       {
@@ -457,7 +457,7 @@ namespace Snmp
           {
             Request item1a = goodRequest.item;
             global::SnmpSharpNet.SnmpPacket item2 = response.Value;
-            return Api.gu(i, item1a, item2, null);
+            return Api.evaluateRule(i, item1a, item2, null);
           }
         }
         // Bad requests, disabled rules and missing replies all produce a triple whose evaluation
@@ -467,7 +467,7 @@ namespace Snmp
     }
 
     [Serializable]
-    internal class du : FSharpTypeFunc
+    internal class ListSpecializer : FSharpTypeFunc
     {
       /// <summary>
       /// Generic specialisation creates a fresh converter for each element type, all bound to the
@@ -475,15 +475,15 @@ namespace Snmp
       /// </summary>
       public override object Specialize<a> ()
       {
-        return new Api.dv<a>(this);
+        return new Api.ListCopier<a>(this);
       }
     }
 
     [Serializable]
-    internal class dv<a> : FSharpFunc<FSharpList<a>, List<a>>
+    internal class ListCopier<a> : FSharpFunc<FSharpList<a>, List<a>>
     {
-      public global::Snmp.Api.du owner;
-      internal dv (global::Snmp.Api.du owner)
+      public global::Snmp.Api.ListSpecializer owner;
+      internal ListCopier (global::Snmp.Api.ListSpecializer owner)
       {
         this.owner = owner;
       }
@@ -497,11 +497,11 @@ namespace Snmp
     }
 
     [Serializable]
-    internal partial class dw : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, FSharpOption<global::AlveNix.Cag.Common.NetworkMonitoring.SnmpMonitorStruct>>
+    internal partial class MonitorMapper : FSharpFunc<Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, FSharpOption<global::AlveNix.Cag.Common.NetworkMonitoring.SnmpMonitorStruct>>
     {
       public global::AlveNix.Cag.Common.NetworkMonitoring.SnmpGroupStruct group;
       public global::AlveNix.Cag.Common.NetworkMonitoring.SnmpDeviceStruct device;
-      internal dw (global::AlveNix.Cag.Common.NetworkMonitoring.SnmpGroupStruct group, global::AlveNix.Cag.Common.NetworkMonitoring.SnmpDeviceStruct device)
+      internal MonitorMapper (global::AlveNix.Cag.Common.NetworkMonitoring.SnmpGroupStruct group, global::AlveNix.Cag.Common.NetworkMonitoring.SnmpDeviceStruct device)
       {
         this.group = group;
         this.device = device;

@@ -41,7 +41,7 @@ namespace Snmp
     /// <summary>
     /// Evaluates the request's rule on the first varbind of the reply.
     /// </summary>
-    internal static Tuple<ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>> gu(Tuple<ValidatedRequest, FSharpOption<SnmpPacket>> pair, Request request, SnmpPacket packet, Unit unitVar){
+    internal static Tuple<ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>> evaluateRule(Tuple<ValidatedRequest, FSharpOption<SnmpPacket>> pair, Request request, SnmpPacket packet, Unit unitVar){
       Rule rule = GetGoodRequestData(request).Rule;
       FSharpOption<Tuple<Op, SnmpValue>> parsed = Evaluation.parse(rule.Expression);
       Evaluation.EvaluationResult result;
@@ -88,7 +88,7 @@ namespace Snmp
     /// <summary>
     /// Writes the V3 settings of the request back into the device and maps its monitor.
     /// </summary>
-    internal static FSharpOption<SnmpMonitorStruct> gv(SnmpDeviceStruct device, Tuple<ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>> i, Request request, Unit unitVar){
+    internal static FSharpOption<SnmpMonitorStruct> createV3MonitorStruct(SnmpDeviceStruct device, Tuple<ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>> i, Request request, Unit unitVar){
       V3RequestData v3Data = ((Request.V3Request)request).item;
       V3SecurityData sd = v3Data.SecurityData;
       if (sd.Tag == 0){
@@ -134,7 +134,7 @@ namespace Snmp
       public FSharpList<Api.ValidatedRequest> validatedRequests;
     }
 
-    internal partial class dw
+    internal partial class MonitorMapper
     {
       public override FSharpOption<SnmpMonitorStruct> Invoke(Tuple<ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>> i)
         => new Api.MonitorStructMapper(group, device).Invoke(i);
@@ -289,7 +289,7 @@ namespace Snmp
     /// forgets them, on Collect.
     /// </summary>
     [Serializable]
-    internal sealed class bw : FSharpFunc<FSharpMailboxProcessor<CollectorMsg>, FSharpAsync<Unit>>
+    internal sealed class CollectorBody : FSharpFunc<FSharpMailboxProcessor<CollectorMsg>, FSharpAsync<Unit>>
     {
       public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<CollectorMsg> inbox) => Api.postReceived(inbox, FSharpList<byte[]>.Empty);
     }
@@ -313,11 +313,11 @@ namespace Snmp
     /// Maps a request to its id and the send of its encoded packet to the device's port 161.
     /// </summary>
     [Serializable]
-    internal sealed class cj : FSharpFunc<Request, Tuple<int, FSharpAsync<Unit>>>
+    internal sealed class RequestSender : FSharpFunc<Request, Tuple<int, FSharpAsync<Unit>>>
     {
       public UdpClient udp;
       public FSharpFunc<Request, byte[]> enc;
-      internal cj(UdpClient udp, FSharpFunc<Request, byte[]> enc) { this.udp = udp; this.enc = enc; }
+      internal RequestSender(UdpClient udp, FSharpFunc<Request, byte[]> enc) { this.udp = udp; this.enc = enc; }
       public override Tuple<int, FSharpAsync<Unit>> Invoke(Request r)
         => new Tuple<int, FSharpAsync<Unit>>(Api.GetRequestIdentity(r).id, Api.sendPacket(udp, enc.Invoke(r), new IPEndPoint(IPAddress.Parse(Api.GetRequestIdentity(r).Target), 161)));
     }

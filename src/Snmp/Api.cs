@@ -224,7 +224,7 @@ namespace Snmp{
         /// None when the reply is to be dropped.
         /// </summary>
         public static FSharpAsync<FSharpList<a>> Send<a>(UdpClient udp, FSharpList<Request> requests, FSharpFunc<Request, byte[]> enc, FSharpFunc<byte[], FSharpOption<Tuple<int, a>>> dec){
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<a>>(new Api.cx<a>(udp, requests, enc, dec));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<a>>(new Api.SendBody<a>(udp, requests, enc, dec));
         }
     
         /// <summary>
@@ -365,11 +365,11 @@ namespace Snmp{
         }
     
         public static FSharpAsync<FSharpList<Tuple<ValidatedRequest, FSharpOption<SnmpPacket>>>>NetworkResults(UdpClient udp, FSharpList<ValidatedRequest> validatedRequests){
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<Tuple<ValidatedRequest, FSharpOption<SnmpPacket>>>>(new Api.dh(udp, validatedRequests));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<Tuple<ValidatedRequest, FSharpOption<SnmpPacket>>>>(new Api.NetworkResultsBody(udp, validatedRequests));
         }
     
         public static FSharpAsync<FSharpList<ValidatedRequest>>DiscoverV3(UdpClient udp, FSharpList<ValidatedRequest> validatedRequests){
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<ValidatedRequest>>(new Api.dr(udp, validatedRequests));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpList<ValidatedRequest>>(new Api.DiscoverV3Body(udp, validatedRequests));
         }
     
         /// <summary>
