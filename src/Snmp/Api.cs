@@ -228,58 +228,56 @@ namespace Snmp{
         }
     
         /// <summary>
-        /// The casts are positions in SnmpSharpNet's AuthenticationDigests, not SnmpAuth's own
-        /// order. Any unlisted SnmpAuth gets the same value as None.
+        /// Any unlisted SnmpAuth gets None.
         /// </summary>
         public static AuthenticationDigests mapAuthenticationType(SnmpAuth a){
             if (a == SnmpAuth.None){
-                return (AuthenticationDigests)1;
+                return AuthenticationDigests.None;
             }
             else if (a == SnmpAuth.MD5){
-                return (AuthenticationDigests)2;
+                return AuthenticationDigests.MD5;
             }
             else if (a == SnmpAuth.SHA){
-                return (AuthenticationDigests)0;
+                return AuthenticationDigests.SHA1;
             }
             else if (a == SnmpAuth.SHA256){
-                return (AuthenticationDigests)3;
+                return AuthenticationDigests.SHA256;
             }
             else if (a == SnmpAuth.SHA128){
-                return (AuthenticationDigests)4;
+                return AuthenticationDigests.SHA384;
             }
             else if (a == SnmpAuth.SHA192){
-                return (AuthenticationDigests)5;
+                return AuthenticationDigests.SHA512;
             }
             else {
-                return (AuthenticationDigests)1;
+                return AuthenticationDigests.None;
             }
         }
     
         /// <summary>
-        /// The casts are positions in SnmpSharpNet's PrivacyProtocols. Any unlisted SnmpEnc gets
-        /// the same value as None.
+        /// Any unlisted SnmpEnc gets None.
         /// </summary>
         public static PrivacyProtocols mapEncyptionType(SnmpEnc a){
             if (a == SnmpEnc.None){
-                return (PrivacyProtocols)1;
+                return PrivacyProtocols.None;
             }
             else if (a == SnmpEnc.DES){
-                return (PrivacyProtocols)2;
+                return PrivacyProtocols.DES;
             }
             else if (a == SnmpEnc.TripleDES){
-                return (PrivacyProtocols)3;
+                return PrivacyProtocols.TripleDES;
             }
             else if (a == SnmpEnc.AES128){
-                return (PrivacyProtocols)4;
+                return PrivacyProtocols.AES128;
             }
             else if (a == SnmpEnc.AES192){
-                return (PrivacyProtocols)5;
+                return PrivacyProtocols.AES192;
             }
             else if (a == SnmpEnc.AES256){
-                return (PrivacyProtocols)0;
+                return PrivacyProtocols.AES256;
             }
             else {
-                return (PrivacyProtocols)1;
+                return PrivacyProtocols.None;
             }
         }
     
