@@ -35,7 +35,7 @@ namespace Snmp
             {
               FSharpList<Api.Request> list = ListModule.Filter<Api.Request>(new Api.RequestFilter(), ListModule.Map<Api.ValidatedRequest, Api.Request>(new Api.RequestExtractor(), ListModule.Filter<Api.ValidatedRequest>(new Api.ValidatedRequestFilter(), this.validatedRequests)));
               // The collector gets this.validatedRequests in full, not the sent subset.
-              return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<SnmpPacket>, FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>(Api.Send<SnmpPacket>(this.udp, list, (FSharpFunc<Api.Request, byte[]>) new Api.PacketEncoder(),(FSharpFunc<byte[], FSharpOption<Tuple<int, SnmpPacket>>>) new Api.RequestListDecoder(list)), (FSharpFunc<FSharpList<SnmpPacket>, FSharpAsync<FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>>) new Api.ResponseCollector(this.validatedRequests));
+              return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<SnmpPacket>, FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>>>>(Api.Send<SnmpPacket>(this.udp, list, new Api.PacketEncoder(), new Api.RequestListDecoder(list)), new Api.ResponseCollector(this.validatedRequests));
             }
         }
         /// <summary>
@@ -84,17 +84,9 @@ namespace Snmp
 
             public override bool Invoke(Api.ValidatedRequest i)
             {
-              Api.ValidatedRequest validatedRequest1 = i;
-              Api.Request request1;
-              Api.ValidatedRequest validatedRequest2 = validatedRequest1;
-              if (validatedRequest2 is Api.ValidatedRequest.Bad)
+              if (i is Api.ValidatedRequest.Bad)
                 return false;
-              if (validatedRequest2 is Api.ValidatedRequest.Bad)
-                  request1 = ((Api.ValidatedRequest.Bad) validatedRequest1).item;
-              else
-                  request1 = ((Api.ValidatedRequest.Good) validatedRequest1).item;
-              Api.Request request2 = request1;
-              return !(request2 is Api.Request.V2Request);
+              return !(((Api.ValidatedRequest.Good) i).item is Api.Request.V2Request);
             }
         }
         /// <summary>
@@ -190,8 +182,7 @@ namespace Snmp
               if (fsharpOption1 == null)
                 return i.Item1;
 
-              FSharpOption<SnmpV3Packet> fsharpOption2 = fsharpOption1;
-              SnmpV3Packet snmpV3Packet = fsharpOption2.Value;
+              SnmpV3Packet snmpV3Packet = fsharpOption1.Value;
               OctetString octetString = snmpV3Packet.USM.EngineId;
               int engineBoots = snmpV3Packet.USM.EngineBoots;
               int engineTime = snmpV3Packet.USM.EngineTime;
@@ -228,8 +219,8 @@ namespace Snmp
 
             public override FSharpAsync<FSharpList<Api.ValidatedRequest>> Invoke(FSharpList<SnmpV3Packet> _arg1)
             {
-              FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpV3Packet>>> source = Api.marryUp<Api.ValidatedRequest, int, SnmpV3Packet>(this.validatedRequests, (FSharpFunc<Api.ValidatedRequest, int>) new Api.ValidatedRequestIdSelector(), _arg1, (FSharpFunc<SnmpV3Packet, int>) new Api.PacketRequestIdSelector(), FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpV3Packet>>>.Empty);
-              IEnumerable<Api.ValidatedRequest> enumerable = SeqModule.Map<Tuple<Api.ValidatedRequest, FSharpOption<SnmpV3Packet>>, Api.ValidatedRequest>(new Api.EngineDataApplier(), (IEnumerable<Tuple<Api.ValidatedRequest, FSharpOption<SnmpV3Packet>>>) source);
+              FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpV3Packet>>> source = Api.marryUp<Api.ValidatedRequest, int, SnmpV3Packet>(this.validatedRequests, new Api.ValidatedRequestIdSelector(), _arg1, new Api.PacketRequestIdSelector(), FSharpList<Tuple<Api.ValidatedRequest, FSharpOption<SnmpV3Packet>>>.Empty);
+              IEnumerable<Api.ValidatedRequest> enumerable = SeqModule.Map<Tuple<Api.ValidatedRequest, FSharpOption<SnmpV3Packet>>, Api.ValidatedRequest>(new Api.EngineDataApplier(), source);
               // ToList forces the lazy Map, so the engine data is applied before the list is
               // returned.
               return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<FSharpList<Api.ValidatedRequest>>(SeqModule.ToList<Api.ValidatedRequest>(enumerable));
@@ -254,8 +245,8 @@ namespace Snmp
 
             public override FSharpAsync<FSharpList<Api.ValidatedRequest>> Invoke(Unit unitVar)
             {
-              FSharpList<Api.Request> list = ListModule.Map<Api.ValidatedRequest, Api.Request>((FSharpFunc<Api.ValidatedRequest, Api.Request>) new Api.RequestUnwrapper(), ListModule.Filter<Api.ValidatedRequest>((FSharpFunc<Api.ValidatedRequest, bool>) new Api.NonV2RequestFilter(), this.validatedRequests));
-              return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<SnmpV3Packet>, FSharpList<Api.ValidatedRequest>>(Api.Send<SnmpV3Packet>(this.udp, list, (FSharpFunc<Api.Request, byte[]>) new Api.DiscoveryRequestEncoder(), (FSharpFunc<byte[], FSharpOption<Tuple<int, SnmpV3Packet>>>) new Api.DiscoveryResponseDecoder()), (FSharpFunc<FSharpList<SnmpV3Packet>, FSharpAsync<FSharpList<Api.ValidatedRequest>>>) new Api.MatchV3Responses(this.validatedRequests));
+              FSharpList<Api.Request> list = ListModule.Map<Api.ValidatedRequest, Api.Request>(new Api.RequestUnwrapper(), ListModule.Filter<Api.ValidatedRequest>(new Api.NonV2RequestFilter(), this.validatedRequests));
+              return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<FSharpList<SnmpV3Packet>, FSharpList<Api.ValidatedRequest>>(Api.Send<SnmpV3Packet>(this.udp, list, new Api.DiscoveryRequestEncoder(), new Api.DiscoveryResponseDecoder()), new Api.MatchV3Responses(this.validatedRequests));
             }
         }
         /// <summary>
@@ -283,12 +274,11 @@ namespace Snmp
                 Api.ValidatedRequest.Good good = (Api.ValidatedRequest.Good) validatedRequest;
                 if (flag && fsharpOption != null)
                 {
-                  FSharpOption<SnmpPacket> fsharpOption1 = fsharpOption;
-                    Api.Request request = good.item;
-                  return Api.evaluateRule(i, request, fsharpOption1.Value, null);
+                  Api.Request request = good.item;
+                  return Api.evaluateRule(i, request, fsharpOption.Value, null);
                 }
               }
-              return new Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>(i.Item1, i.Item2, (FSharpOption<Evaluation.EvaluationResult>) null);
+              return new Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>(i.Item1, i.Item2, null);
             }
         }
         [Serializable]
@@ -339,7 +329,7 @@ namespace Snmp
 
             public override List<a> Invoke(FSharpList<a> l)
             {
-              return new List<a>((IEnumerable<a>) l);
+              return new List<a>(l);
             }
         }
         /// <summary>
@@ -374,7 +364,7 @@ namespace Snmp
               // A None option becomes null in the struct. MonitorUID and Community below follow
               // the same rule.
               if (fsharpOption1 == null)
-                str1 = (string) null;
+                str1 = null;
               else
                 str1 = fsharpOption1.Value;
               snmpDeviceStruct1.DeviceUID = str1;
@@ -382,7 +372,7 @@ namespace Snmp
               FSharpOption<string> fsharpOption2 = requestIndentity.MonitorUID;
               string str2;
               if (fsharpOption2 == null)
-                str2 = (string) null;
+                str2 = null;
               else
                 str2 = fsharpOption2.Value;
               snmpDeviceStruct2.MonitorUID = str2;
@@ -399,7 +389,7 @@ namespace Snmp
                 FSharpOption<string> fsharpOption = v2RequestData.Community;
                 string str;
                 if (fsharpOption == null)
-                  str = (string) null;
+                  str = null;
                 else
                   str = fsharpOption.Value;
                 snmpDeviceStruct.Community = str;
@@ -414,7 +404,7 @@ namespace Snmp
                 FSharpOption<string> fsharpOption = v1RequestData.Community;
                 string str;
                 if (fsharpOption == null)
-                  str = (string) null;
+                  str = null;
                 else
                   str = fsharpOption.Value;
                 snmpDeviceStruct.Community = str;
@@ -461,13 +451,13 @@ namespace Snmp
               SnmpDeviceStruct snmpDeviceStruct = new SnmpDeviceStruct();
               // Map is lazy, so the mapper writes the device fields only when this sequence is
               // enumerated.
-              IEnumerable<FSharpOption<SnmpMonitorStruct>> enumerable = SeqModule.Map<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, FSharpOption<SnmpMonitorStruct>>((FSharpFunc<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, FSharpOption<SnmpMonitorStruct>>) new Api.MonitorStructMapper(this.group, snmpDeviceStruct), d.Item2);
+              IEnumerable<FSharpOption<SnmpMonitorStruct>> enumerable = SeqModule.Map<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>, FSharpOption<SnmpMonitorStruct>>(new Api.MonitorStructMapper(this.group, snmpDeviceStruct), d.Item2);
               SnmpDeviceStruct snmpDeviceStruct1 = snmpDeviceStruct;
               // This ToList runs the mapper, so the device fields are filled here, before Monitors
               // is assigned and the device returned. Choose drops monitors that came back as None,
               // so a device can end up with fewer monitors than triples, or none.
-              FSharpList<SnmpMonitorStruct> source = SeqModule.ToList<SnmpMonitorStruct>(SeqModule.Choose<FSharpOption<SnmpMonitorStruct>, SnmpMonitorStruct>((FSharpFunc<FSharpOption<SnmpMonitorStruct>, FSharpOption<SnmpMonitorStruct>>) new Api.OptionIdentity(), enumerable));
-              snmpDeviceStruct1.Monitors = new List<SnmpMonitorStruct>((IEnumerable<SnmpMonitorStruct>) source);
+              FSharpList<SnmpMonitorStruct> source = SeqModule.ToList<SnmpMonitorStruct>(SeqModule.Choose<FSharpOption<SnmpMonitorStruct>, SnmpMonitorStruct>(new Api.OptionIdentity(), enumerable));
+              snmpDeviceStruct1.Monitors = new List<SnmpMonitorStruct>(source);
               return snmpDeviceStruct;
             }
         }
@@ -490,13 +480,13 @@ namespace Snmp
             {
               SnmpGroupStruct snmpGroupStruct = new SnmpGroupStruct();
               IEnumerable<Tuple<int, IEnumerable<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>>> source1 = k.Item2;
-              IEnumerable<SnmpDeviceStruct> enumerable = SeqModule.Map<Tuple<int, IEnumerable<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>>, SnmpDeviceStruct>((FSharpFunc<Tuple<int, IEnumerable<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>>, SnmpDeviceStruct>) new Api.DeviceStructBuilder(this.toCSharpList, snmpGroupStruct), source1);
+              IEnumerable<SnmpDeviceStruct> enumerable = SeqModule.Map<Tuple<int, IEnumerable<Tuple<Api.ValidatedRequest, FSharpOption<SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>>>, SnmpDeviceStruct>(new Api.DeviceStructBuilder(this.toCSharpList, snmpGroupStruct), source1);
               SnmpGroupStruct snmpGroupStruct1 = snmpGroupStruct;
               // Building this list is what runs the device builders and, through them, the monitor
               // mappers. So group.Name is set only at this point, and a group with no devices
               // never has its Name set here.
               FSharpList<SnmpDeviceStruct> source2 = SeqModule.ToList<SnmpDeviceStruct>(enumerable);
-              snmpGroupStruct1.Devices = new List<SnmpDeviceStruct>((IEnumerable<SnmpDeviceStruct>) source2);
+              snmpGroupStruct1.Devices = new List<SnmpDeviceStruct>(source2);
               return snmpGroupStruct;
             }
         }

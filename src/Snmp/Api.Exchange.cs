@@ -38,13 +38,11 @@ namespace Snmp
         // The timer starts before the retry awaiter is launched, so elapsed time covers the whole
         // exchange.
         stopwatch.Start();
-        FSharpFunc<byte[], FSharpOption<Tuple<int, a>>> dec = this.dec;
-        global::System.Diagnostics.Stopwatch getAnyTimer = stopwatch;
         FSharpAsync<Unit> awaiterOfRetry = Api.startSending(udp, endpoint, _arg2, sends.Count);
         // The awaiter runs as a separate, fire-and-forget computation that talks to the collector
         // only through the mailbox. Its failures are not observed here.
         FSharpAsync.Start(awaiterOfRetry, null);
-        return Api.collectLoop<a>(dec, _arg2, getAnyTimer, sends, FSharpList<a>.Empty);
+        return Api.collectLoop<a>(dec, _arg2, stopwatch, sends, FSharpList<a>.Empty);
       }
     }
 
@@ -462,7 +460,7 @@ namespace Snmp
         }
         // Bad requests, disabled rules and missing replies all produce a triple whose evaluation
         // is None. This keeps one output entry per input pair.
-        return new Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>(i.Item1, i.Item2, (FSharpOption<Evaluation.EvaluationResult>)null);
+        return new Tuple<ValidatedRequest, FSharpOption<global::SnmpSharpNet.SnmpPacket>, FSharpOption<Evaluation.EvaluationResult>>(i.Item1, i.Item2, null);
       }
     }
 
@@ -492,7 +490,7 @@ namespace Snmp
       {
         // The F# list is copied into a new mutable List, so changes to the result do not affect
         // the source list.
-        return new List<a>((global::System.Collections.Generic.IEnumerable<a>)l);
+        return new List<a>(l);
       }
     }
 

@@ -65,15 +65,13 @@ namespace Utilities
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     internal static int HandledCount;
     /// <summary>
-    /// Runs once, before any field is first used. The transformer is built first because
-    /// RequestListTransformer takes it as its constructor argument.
+    /// Runs once, before any field is first used.
     /// </summary>
     static RequestHandlers()
     {
       ParseRequests = new Snmp.Api.RequestParser();
       MonitorExtractor = new Snmp.Api.MonitorDataExtractor();
-      FSharpFunc<int, FSharpFunc<Snmp.Api.Request, Snmp.Api.Request>> _int_req_req_ = new Snmp.Api.RequestTransformer();
-      RequestMapper = new Snmp.Api.RequestListTransformer(_int_req_req_);
+      RequestMapper = new Snmp.Api.RequestListTransformer(new Snmp.Api.RequestTransformer());
     }
   }
 }

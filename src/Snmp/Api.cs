@@ -327,14 +327,13 @@ namespace Snmp{
         /// </summary>
         internal static FSharpOption<Tuple<int, SnmpPacket>>decodeV3Response(FSharpList<Request> valid, byte[] i, Unit unitVar){
             SnmpV3Packet probe = new SnmpV3Packet();
-            UserSecurityModel usm = probe.GetUSM(i, i.Length);
+            probe.GetUSM(i, i.Length);
             FSharpOption<Request> result = ListModule.TryFind<Request>(new Api.MatchRequestIdPredicate(probe.MessageId), valid);
             if (result == null){
                 return null;
             }
             else{
-                FSharpOption<Request> rd = result;
-                Request found = rd.Value;
+                Request found = result.Value;
                 if (found is Request.V3Request){
                     Request.V3Request msg = (Request.V3Request)found;
                     V3RequestData v3Request = msg.Item;
@@ -349,8 +348,8 @@ namespace Snmp{
                     // refer to the same agent.
                     packet.ScopedPdu.ContextEngineId.Set(packet.USM.EngineId.ToArray());
                     try{
-                        int result_0 = ((SnmpPacket)packet).decode(i, i.Length);
-                        return FSharpOption<Tuple<int, SnmpPacket>>.Some(new Tuple<int, SnmpPacket>(packet.MessageId, (SnmpPacket)packet));
+                        packet.decode(i, i.Length);
+                        return FSharpOption<Tuple<int, SnmpPacket>>.Some(new Tuple<int, SnmpPacket>(packet.MessageId, packet));
                     }
                     catch(Exception){
                         return null;
