@@ -13,52 +13,51 @@ namespace Snmp
     public static class Evaluation
     {
         /// <summary>
-        /// Tests value against a parsed rule: opAndBaseValue_0 is the operator, and
-        /// opAndBaseValue_1 is the reference value it is compared to.
+        /// Tests value against a parsed rule: op is the operator, and baseValue is the reference
+        /// value it is compared to.
         /// </summary>
-        public static bool Matches(Op opAndBaseValue_0, SnmpValue opAndBaseValue_1, SnmpValue value)
+        public static bool Matches(Op op, SnmpValue baseValue, SnmpValue value)
         {
-            SnmpValue a = opAndBaseValue_1;
-            if (opAndBaseValue_0.IsEq)
+            if (op.IsEq)
             {
-                if (a.IsString && value.IsString)
+                if (baseValue.IsString && value.IsString)
                 {
                     string valueText = ((SnmpValue.String)value).Item;
-                    string baseText = ((SnmpValue.String)a).Item;
+                    string baseText = ((SnmpValue.String)baseValue).Item;
                     // Equality between two texts ignores case, ordinal: "UP" equals "up".
                     return valueText.Equals(baseText, StringComparison.OrdinalIgnoreCase);
                 }
                 // Mixed Float and String operands are never equal here.
-                return value.Equals(a, LanguagePrimitives.GenericEqualityComparer);
+                return value.Equals(baseValue, LanguagePrimitives.GenericEqualityComparer);
             }
-            if (opAndBaseValue_0.IsNEq)
+            if (op.IsNEq)
             {
                 // The negation of the equal rule, so text differing only by case is not unequal.
-                return !Matches(Op.Eq, a, value);
+                return !Matches(Op.Eq, baseValue, value);
             }
-            if (opAndBaseValue_0.IsGT)
+            if (op.IsGT)
             {
                 // F# generic comparison orders different union cases by case, not by content. A
                 // Float compared with a String never compares the number with the text.
-                return LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic(value, a);
+                return LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic(value, baseValue);
             }
-            if (opAndBaseValue_0.IsGE)
+            if (op.IsGE)
             {
-                return LanguagePrimitives.HashCompare.GenericGreaterOrEqualIntrinsic(value, a);
+                return LanguagePrimitives.HashCompare.GenericGreaterOrEqualIntrinsic(value, baseValue);
             }
-            if (opAndBaseValue_0.IsLT)
+            if (op.IsLT)
             {
-                return LanguagePrimitives.HashCompare.GenericLessThanIntrinsic(value, a);
+                return LanguagePrimitives.HashCompare.GenericLessThanIntrinsic(value, baseValue);
             }
-            if (opAndBaseValue_0.IsLE)
+            if (op.IsLE)
             {
-                return LanguagePrimitives.HashCompare.GenericLessOrEqualIntrinsic(value, a);
+                return LanguagePrimitives.HashCompare.GenericLessOrEqualIntrinsic(value, baseValue);
             }
-            if (opAndBaseValue_0.IsContains)
+            if (op.IsContains)
             {
-                if (a.IsFloat)
+                if (baseValue.IsFloat)
                 {
-                    double baseNumber = ((SnmpValue.Float)a).Item;
+                    double baseNumber = ((SnmpValue.Float)baseValue).Item;
                     if (value.IsFloat)
                     {
                         // Numbers are matched as text through ToString() in the current culture.
@@ -66,11 +65,11 @@ namespace Snmp
                         // In a culture with a comma decimal separator, 3.5 renders as "3,5".
                         return ((SnmpValue.Float)value).Item.ToString().Contains(baseNumber.ToString());
                     }
-                    // Only Float and String are handled. Any other case of value or a makes these
+                    // Only Float and String are handled. Any other case of value or baseValue makes these
                     // casts throw InvalidCastException.
                     return ((SnmpValue.String)value).Item.Contains(baseNumber.ToString());
                 }
-                string baseText = ((SnmpValue.String)a).Item;
+                string baseText = ((SnmpValue.String)baseValue).Item;
                 if (value.IsString)
                 {
                     // Plain Contains is ordinal and case-sensitive, unlike the starts-with and
@@ -79,18 +78,18 @@ namespace Snmp
                 }
                 return ((SnmpValue.Float)value).Item.ToString().Contains(baseText);
             }
-            if (opAndBaseValue_0.IsStartsWith)
+            if (op.IsStartsWith)
             {
-                if (a.IsFloat)
+                if (baseValue.IsFloat)
                 {
-                    double baseNumber = ((SnmpValue.Float)a).Item;
+                    double baseNumber = ((SnmpValue.Float)baseValue).Item;
                     if (value.IsFloat)
                     {
                         return ((SnmpValue.Float)value).Item.ToString().StartsWith(baseNumber.ToString());
                     }
                     return ((SnmpValue.String)value).Item.StartsWith(baseNumber.ToString());
                 }
-                string baseText = ((SnmpValue.String)a).Item;
+                string baseText = ((SnmpValue.String)baseValue).Item;
                 if (value.IsString)
                 {
                     return ((SnmpValue.String)value).Item.StartsWith(baseText, StringComparison.OrdinalIgnoreCase);
@@ -99,16 +98,16 @@ namespace Snmp
             }
             // Any operator not matched above is treated as ends-with. A new Op case must get its
             // own branch before this point, or it silently gets suffix matching.
-            if (a.IsFloat)
+            if (baseValue.IsFloat)
             {
-                double baseNumber = ((SnmpValue.Float)a).Item;
+                double baseNumber = ((SnmpValue.Float)baseValue).Item;
                 if (value.IsFloat)
                 {
                     return ((SnmpValue.Float)value).Item.ToString().EndsWith(baseNumber.ToString());
                 }
                 return ((SnmpValue.String)value).Item.EndsWith(baseNumber.ToString());
             }
-            string endText = ((SnmpValue.String)a).Item;
+            string endText = ((SnmpValue.String)baseValue).Item;
             if (value.IsString)
             {
                 return ((SnmpValue.String)value).Item.EndsWith(endText, StringComparison.OrdinalIgnoreCase);
@@ -116,17 +115,17 @@ namespace Snmp
             return ((SnmpValue.Float)value).Item.ToString().EndsWith(endText);
         }
 
-        public static bool testUInt(Op opAndBaseValue_0, SnmpValue opAndBaseValue_1, uint value)
+        public static bool testUInt(Op op, SnmpValue baseValue, uint value)
         {
             // Every uint fits exactly in a double, so no precision is lost before the comparison.
-            return Matches(opAndBaseValue_0, opAndBaseValue_1, SnmpValue.NewFloat(value));
+            return Matches(op, baseValue, SnmpValue.NewFloat(value));
         }
 
-        public static bool testULong(Op opAndBaseValue_0, SnmpValue opAndBaseValue_1, ulong value)
+        public static bool testULong(Op op, SnmpValue baseValue, ulong value)
         {
             // Conversion to double rounds above 2^53, so distinct counters can compare equal:
             // 9007199254740993 becomes 9007199254740992.
-            return Matches(opAndBaseValue_0, opAndBaseValue_1, SnmpValue.NewFloat((double)value));
+            return Matches(op, baseValue, SnmpValue.NewFloat((double)value));
         }
 
         /// <summary>
