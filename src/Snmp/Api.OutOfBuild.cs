@@ -112,30 +112,30 @@ namespace Snmp
         public static IdInfo GetRequestIdentity(Request request) {
             if ( request.IsV2Request ) {
                 Request.V2Request v2 = (Request.V2Request)request;
-                return v2.item.hs;
+                return v2.item.ID;
             }
             else if ( request.IsV3Request ) {
                 Request.V3Request v3 = (Request.V3Request)request;
-                return v3.item.hv;
+                return v3.item.ID;
             }
             else {
                 Request.V1Request v1 = (Request.V1Request)request;
-                return v1.item.hp;
+                return v1.item.ID;
             }
         }
         
         public static FSharpOption<MonitorData> GetRequestData(Request request) {
             if ( request.IsV2Request ) {
                 Request.V2Request v2 = (Request.V2Request)request;
-                return v2.item.ht;
+                return v2.item.Data;
             }
             else if ( request.IsV3Request ) {
                 Request.V3Request v3 = (Request.V3Request)request;
-                return v3.item.hw;
+                return v3.item.Data;
             }
             else {
                 Request.V1Request v1 = (Request.V1Request)request;
-                return v1.item.hq;
+                return v1.item.Data;
             }
         }
         
@@ -175,7 +175,7 @@ namespace Snmp
         public static ValidatedRequest ValidateIP(Request r) {
             var idIp = GetRequestIdentity(r);
             IPAddress ip = null;
-            if ( IPAddress.TryParse(idIp.hd, out ip) ) {
+            if ( IPAddress.TryParse(idIp.Target, out ip) ) {
                 return ValidatedRequest.NewGood(r);
             } else {
                 return ValidatedRequest.NewBad(r);
@@ -183,13 +183,13 @@ namespace Snmp
         }
         
         /// <summary>
-        /// A request with no monitor data, or with a null or empty hk, is Bad.
+        /// A request with no monitor data, or with a null or empty Oid, is Bad.
         /// </summary>
         public static ValidatedRequest ValidateOID(Request r) {
             var mursd = GetRequestData(r);
             if ( mursd != null ) {
                 Microsoft.FSharp.Core.FSharpOption<MonitorData> ursd = mursd; MonitorData urd = ursd.Value;
-                if ( string.IsNullOrEmpty(urd.hk) ) {
+                if ( string.IsNullOrEmpty(urd.Oid) ) {
                     return ValidatedRequest.NewBad(r);
                 } else {
                     return ValidatedRequest.NewGood(r);
@@ -207,7 +207,7 @@ namespace Snmp
                 // Tag 3 is none of the three kinds createV3Packet fills in (tags 0 to 2), so such
                 // a request is rejected here before a packet is built. Requests that are not V3
                 // always pass.
-                if ( v3d.hy.Tag == 3 ) {
+                if ( v3d.SecurityData.Tag == 3 ) {
                     return ValidatedRequest.NewBad(r);
                 } else {
                     return ValidatedRequest.NewGood(r);
@@ -372,7 +372,7 @@ namespace Snmp
         /// </summary>
         public static SnmpV3Packet createV3Packet(V3RequestData v3RequestData) {
             SnmpV3Packet x = new SnmpV3Packet();
-            V3SecurityData sd = v3RequestData.hy;
+            V3SecurityData sd = v3RequestData.SecurityData;
             switch ( sd.Tag ) {
                 case 0: {
                     V3SecurityData.Username sdu = (V3SecurityData.Username)sd;
